@@ -1,0 +1,87 @@
+using ELTENOR.Launcher.Core;
+using System.ServiceProcess;
+using System.Threading;
+
+namespace ELTENOR.Launcher.Windows
+{
+    internal class NimbusService : ServiceBase
+    {
+        private Thread workerThread;
+
+        /// <summary>
+        /// Assigned on the worker thread inside Run, so OnStopPublic can see null if the stop
+        /// arrives before the worker has created it, and it then throws.
+        /// </summary>
+        private NimbusStartup NimbusStartup;
+
+        /// <summary>
+        /// Volatile so the worker loop reads the flag set by the stop thread.
+        /// </summary>
+        private volatile bool stopRequested;
+
+        protected override void OnStart(string[] args)
+        {
+            OnStartPublic(args);
+
+            base.OnStart(args);
+        }
+        protected override void OnStop()
+        {
+            OnStopPublic();
+
+            base.OnStop();
+        }
+
+        public void OnStartPublic(string[] args)
+        {
+            // Cleared before the thread starts so a restart is not ended at once.
+            stopRequested = false;
+
+            ThreadStart starter = RunNoArgs;
+
+            workerThread = new Thread(starter);
+
+            workerThread.Start();
+        }
+        public void OnStopPublic()
+        {
+            if (NimbusStartup == null)
+            {
+                throw new System.InvalidOperationException("Nimbus startup not yet called");
+            }
+
+            NimbusStartup.Stop();
+
+            stopRequested = true;
+
+            if (workerThread != null && workerThread.IsAlive)
+            {
+                // Waits at most 5000 ms; the keep-alive loop sleeps 3000 ms between checks, so the
+                // thread normally sees stopRequested within that window.
+                workerThread.Join(5000);
+            }
+        }
+
+        /// <summary>
+        /// Overload so we can pass reference to start
+        /// </summary>
+        public void RunNoArgs()
+        {
+            Run();
+        }
+
+        public void Run(bool forceUpgrade = false)
+        {
+            NimbusStartup = new NimbusStartup();
+
+            // Start the NimbusStartup
+            NimbusStartup.Start(forceUpgrade);
+
+            // Keep alive
+            while (!stopRequested)
+            {
+                Thread.Sleep(3000);
+            }
+        }
+    }
+}
