@@ -1,6 +1,6 @@
 using AutoMapper;
 using ELTENOR.DAL.Client.Interface.Concrete;
-using ELTENOR.Database.Client.DatabaseContext;
+using static ELTENOR.Database.Client.DatabaseContext;
 using ELTENOR.Shared.Automapper;
 using ELTENOR.Shared.Models;
 using ELTENOR.Shared.Services;

@@ -208,7 +208,7 @@ namespace ELTENOR.RulesEngine
                     MetadataReference.CreateFromFile(Path.Combine(coreAssemblyFileName, "System.Xml.dll")),
                     MetadataReference.CreateFromFile(Path.Combine(coreAssemblyFileName, "System.dll")),
                     MetadataReference.CreateFromFile(Path.Combine(coreAssemblyFileName, "System.IO.dll")),
-                    MetadataReference.CreateFromFile(Path.Combine(coreAssemblyFileName, "System.IO.Filesystem.dll")),
+                    MetadataReference.CreateFromFile(Path.Combine(coreAssemblyFileName, "System.IO.FileSystem.dll")),
                     MetadataReference.CreateFromFile(Path.Combine(coreAssemblyFileName, "System.Core.dll")),
                     MetadataReference.CreateFromFile(Path.Combine(coreAssemblyFileName, "System.Collections.dll")),
                     MetadataReference.CreateFromFile(Path.Combine(coreAssemblyFileName, "System.Runtime.dll")),

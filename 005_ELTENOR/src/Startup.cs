@@ -179,8 +179,8 @@ namespace ELTENOR
             // ADD ATLAS HTTP CLIENT
             services.AddScoped<IAtlasClient, AtlasClient>();
 
-            // Configure Default Services For MVC
-            services.AddMvc().SetCompatibilityVersion(CompatibilityVersion.Version_2_1).AddSessionStateTempDataProvider();
+            // Configure Default Services For MVC (UseMvc needs endpoint routing off since ASP.NET Core 3)
+            services.AddMvc(options => options.EnableEndpointRouting = false).SetCompatibilityVersion(CompatibilityVersion.Version_2_1).AddSessionStateTempDataProvider();
             services.AddSession();
             // TryAdd leaves any earlier IHttpContextAccessor registration in place.
             services.TryAddSingleton<IHttpContextAccessor, HttpContextAccessor>();

@@ -88,7 +88,7 @@ namespace ELTENOR.DAL.Client.Interface.Concrete
                 restRequest.AddHeader("CF-Access-Client-Secret", dbContext.Settings.Single(m => m.Key == "ServiceTokenSecret").Value);
             }
             
-            var entities = dbContext.Forms.Where(m => m.Status.Equals("Published", StringComparison.OrdinalIgnoreCase))
+            var entities = dbContext.Forms.AsEnumerable().Where(m => m.Status.Equals("Published", StringComparison.OrdinalIgnoreCase))
                 .Select(m => new
                 {
                     FormIdentifier = m.FormIdentifier,

@@ -1,0 +1,69 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+using System.Threading.Tasks;
+using ELTENOR.DAL.Client.Interface;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Serilog;
+
+namespace ELTENOR.Client.Services
+{
+    /// <summary>
+    /// Starts the tunnel program (CloudflaredPath) for this endpoint's host to 127.0.0.1 at
+    /// RunningServerPort, and starts it again whenever it has exited.
+    /// </summary>
+    public class CloudflareService : BackgroundService
+    {
+        protected readonly IServiceScopeFactory ScopeFactory;
+        private readonly string _cloudflaredPath;
+        private readonly int _frequencySeconds;
+        private Process _tunnel;
+
+        public CloudflareService(IServiceScopeFactory scopeFactory, IConfiguration configuration)
+        {
+            ScopeFactory = scopeFactory;
+            _cloudflaredPath = configuration.GetValue("CloudflaredPath", "cloudflared");
+            _frequencySeconds = configuration.GetValue("Frequencies:Cloudflare", 30);
+        }
+
+        protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+        {
+            while (!stoppingToken.IsCancellationRequested)
+            {
+                try
+                {
+                    Watch();
+                }
+                catch (Exception ex)
+                {
+                    Log.Error(ex, "Unable to start the Cloudflare tunnel");
+                }
+                await Task.Delay(TimeSpan.FromSeconds(_frequencySeconds), stoppingToken);
+            }
+        }
+
+        protected virtual void Watch()
+        {
+            if (_tunnel != null && !_tunnel.HasExited) return;
+
+            using var scope = ScopeFactory.CreateScope();
+            var settings = scope.ServiceProvider.GetRequiredService<IUnitOfWork>().SettingRepository;
+            var hostname = settings.GetSetting("EndpointId").Value + "." + settings.GetSetting("PrivateNetworkDomain").Value;
+            var url = "http://127.0.0.1:" + settings.GetSetting("RunningServerPort").Value;
+            Log.Information("Starting Cloudflare tunnel for > {0} < to > {1} <", hostname, url);
+            _tunnel = Process.Start(new ProcessStartInfo(_cloudflaredPath, new[] { "tunnel", "--hostname", hostname, "--url", url }) { UseShellExecute = false });
+        }
+
+        public override Task StopAsync(CancellationToken cancellationToken)
+        {
+            if (_tunnel != null && !_tunnel.HasExited)
+            {
+                Log.Information("Stopping Cloudflare tunnel");
+                _tunnel.Kill(true);
+            }
+            return base.StopAsync(cancellationToken);
+        }
+    }
+}

@@ -1,0 +1,83 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using ELTENOR.DAL.Client.Interface;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Newtonsoft.Json.Linq;
+using RestSharp;
+using Serilog;
+
+namespace ELTENOR.Client.Services
+{
+    /// <summary>
+    /// Checks the service token against the central server; when it is empty or refused, obtains
+    /// one with the shared service token and stores it.
+    /// </summary>
+    public class ValidateTokensService : BackgroundService
+    {
+        private readonly IServiceScopeFactory _scopeFactory;
+        private readonly int _frequencySeconds;
+
+        public ValidateTokensService(IServiceScopeFactory scopeFactory, IConfiguration configuration)
+        {
+            _scopeFactory = scopeFactory;
+            _frequencySeconds = configuration.GetValue("Frequencies:ValidateTokens", 3600);
+        }
+
+        protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+        {
+            while (!stoppingToken.IsCancellationRequested)
+            {
+                try
+                {
+                    Validate();
+                }
+                catch (Exception ex)
+                {
+                    Log.Error(ex, "Unable to validate the service token");
+                }
+                await Task.Delay(TimeSpan.FromSeconds(_frequencySeconds), stoppingToken);
+            }
+        }
+
+        public void Validate()
+        {
+            using var scope = _scopeFactory.CreateScope();
+            var unitOfWork = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
+            var settings = unitOfWork.SettingRepository;
+            var client = new RestClient(new Uri(unitOfWork.EndpointRepository.GetCentralEndpoint())) { Timeout = 30000 };
+
+            var clientId = settings.GetSetting("ServiceTokenClientId").Value;
+            if (!string.IsNullOrEmpty(clientId))
+            {
+                var check = new RestRequest("Token/Validate/", Method.GET);
+                check.AddHeader("CF-Access-Client-Id", clientId);
+                check.AddHeader("CF-Access-Client-Secret", settings.GetSetting("ServiceTokenSecret").Value);
+                if (client.Execute(check).IsSuccessful)
+                {
+                    Log.Debug("Service token is valid");
+                    return;
+                }
+                Log.Warning("Service token refused by Atlas - requesting a new one");
+            }
+
+            // The shared token, set by PostInstall.ini, may only ask for this endpoint's own token
+            var issue = new RestRequest("Token/Issue/", Method.POST);
+            issue.AddHeader("CF-Access-Client-Id", settings.GetSetting("SharedServiceTokenClientId").Value);
+            issue.AddHeader("CF-Access-Client-Secret", settings.GetSetting("SharedServiceTokenSecret").Value);
+            issue.AddJsonBody(new { ProfileIdentifier = settings.GetSetting("EndpointId").Value });
+            var response = client.Execute(issue);
+            if (!response.IsSuccessful)
+            {
+                throw new Exception("Atlas refused to issue a service token: " + response.StatusCode);
+            }
+            var token = JObject.Parse(response.Content);
+            settings.UpdateSetting("ServiceTokenClientId", (string)token["ClientId"]);
+            settings.UpdateSetting("ServiceTokenSecret", (string)token["ClientSecret"]);
+            unitOfWork.Complete();
+            Log.Information("New service token stored");
+        }
+    }
+}
