@@ -13,7 +13,7 @@ namespace ELTENOR.Service.Generic
         new UnhandledExceptionEventHandler(UnhandledExceptionTrapper);
             // Matches only an exact argument "forceupgrade", case-sensitive.
             var forceupgrade = args.Contains("forceupgrade");
-            var appStartup = new AppStartup();
+            var appStartup = new NimbusStartup();
             appStartup.Start(forceupgrade);
 
             while (true)

@@ -121,6 +121,7 @@ namespace ELTENOR.Launcher.Core
         public void Stop()
         {
             Log.Information("Stop requested");
+            StopRequested = true;
             AppLauncher.StopNimbus();
         }
 

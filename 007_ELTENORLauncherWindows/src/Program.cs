@@ -24,12 +24,12 @@ namespace ELTENOR.Launcher.Windows
             {
                 Console.WriteLine("Starting Service From Windows Service");
                 // Blocks until the service control manager stops the service.
-                ServiceBase.Run(new Service());
+                ServiceBase.Run(new NimbusService());
             }
             else //If in debug or called with cli argument, then act as regular console app. Allows debugging as windows service.
             {
                 Console.WriteLine("Starting Service From Console");
-                using (Service service = new Service())
+                using (NimbusService service = new NimbusService())
                 {
                     // Run loops forever, so the service is only disposed if Run throws.
                     service.Run(forceUpgrade);

@@ -10,7 +10,7 @@ namespace ELTENOR.Launcher.Windows
     class Service : ServiceBase
     {
         Thread workerThread;
-        private Core.AppStartup AppStartup;
+        private Core.NimbusStartup AppStartup;
 
         protected override void OnStart(string[] args)
         {
@@ -59,7 +59,7 @@ namespace ELTENOR.Launcher.Windows
         public void Run(bool forceUpgrade = false)
         {
             // Assigned before Start so that OnStopPublic can reach it as soon as it is set.
-            AppStartup = new Core.AppStartup();
+            AppStartup = new Core.NimbusStartup();
 
             AppStartup.Start(forceUpgrade);
 

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using Serilog;
-using static AppStartup;
+using static ELTENOR.Launcher.Core.NimbusStartup;
 
 namespace ELTENOR.Launcher.Core.Services
 {
@@ -48,7 +48,7 @@ namespace ELTENOR.Launcher.Core.Services
                 Log.Debug("Checking for updates to apply");
                 // Runs every interval and does not depend on whether a previous run found anything
                 // to apply.
-                AppUpgrade.ApplyUpgrade(false, false);
+                NimbusStartup.AppUpgrade.ApplyUpgrade(false, false);
                 
                 await Task.Delay(TimeSpan.FromSeconds(frequencySeconds));
             }

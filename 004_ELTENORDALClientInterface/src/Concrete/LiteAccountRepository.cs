@@ -107,7 +107,7 @@ namespace ELTENOR.DAL.Client.Interface.Concrete
         {
             var pin = NextSecureInt(100, 9999).ToString().PadLeft(4, '0');
 
-            var account = DbContext.LiteAccounts.SingleOrDefault(m => m.EmailAddress.Equals(emailAddress, StringComparison.OrdinalIgnoreCase));
+            var account = DbContext.LiteAccounts.AsEnumerable().SingleOrDefault(m => m.EmailAddress.Equals(emailAddress, StringComparison.OrdinalIgnoreCase));
             account.Pin = pin;
 
             try
@@ -175,7 +175,7 @@ namespace ELTENOR.DAL.Client.Interface.Concrete
 
         public void SoftDelete(string emailAddress)
         {
-            var liteAccount = DbContext.LiteAccounts.SingleOrDefault(m => m.EmailAddress.Equals(emailAddress, StringComparison.OrdinalIgnoreCase));
+            var liteAccount = DbContext.LiteAccounts.AsEnumerable().SingleOrDefault(m => m.EmailAddress.Equals(emailAddress, StringComparison.OrdinalIgnoreCase));
 
             liteAccount.Published = false;
             liteAccount.PendingDelete = true;
@@ -183,17 +183,17 @@ namespace ELTENOR.DAL.Client.Interface.Concrete
 
         public void HardDelete(string emailAddress)
         {
-            DbContext.LiteAccounts.RemoveRange(DbContext.LiteAccounts.Where(m => m.EmailAddress == emailAddress));
+            DbContext.LiteAccounts.RemoveRange(DbContext.LiteAccounts.AsEnumerable().Where(m => m.EmailAddress == emailAddress));
         }
 
         public LiteAccount Get(string emailAddress)
         {
-            return DbContext.LiteAccounts.SingleOrDefault(m => m.EmailAddress.Equals(emailAddress, StringComparison.OrdinalIgnoreCase));
+            return DbContext.LiteAccounts.AsEnumerable().SingleOrDefault(m => m.EmailAddress.Equals(emailAddress, StringComparison.OrdinalIgnoreCase));
         }
 
         public LiteAccount Get(string emailAddress, string pin)
         {
-            return DbContext.LiteAccounts.SingleOrDefault(m => m.EmailAddress.Equals(emailAddress, StringComparison.OrdinalIgnoreCase) && m.Pin.Equals(pin, StringComparison.OrdinalIgnoreCase));
+            return DbContext.LiteAccounts.AsEnumerable().SingleOrDefault(m => m.EmailAddress.Equals(emailAddress, StringComparison.OrdinalIgnoreCase) && m.Pin.Equals(pin, StringComparison.OrdinalIgnoreCase));
         }
 
         public IEnumerable<LiteAccount> Get(bool includePendingDelete = false)

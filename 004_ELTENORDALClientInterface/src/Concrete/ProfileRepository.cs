@@ -94,11 +94,11 @@ namespace ELTENOR.DAL.Client.Interface.Concrete
 
             if (searchBothLegalAndTradingNames)
             {
-                profile = dbContext.Profiles.SingleOrDefault(s => (s.TradingName != null && s.TradingName.Equals(name, StringComparison.OrdinalIgnoreCase)) || (s.LegalName != null && s.LegalName.Equals(name, StringComparison.OrdinalIgnoreCase)));
+                profile = dbContext.Profiles.AsEnumerable().SingleOrDefault(s => (s.TradingName != null && s.TradingName.Equals(name, StringComparison.OrdinalIgnoreCase)) || (s.LegalName != null && s.LegalName.Equals(name, StringComparison.OrdinalIgnoreCase)));
             }
             else
             {
-                profile = dbContext.Profiles.SingleOrDefault(s => s.ProfileName != null && s.ProfileName.Equals(name, StringComparison.OrdinalIgnoreCase));
+                profile = dbContext.Profiles.AsEnumerable().SingleOrDefault(s => s.ProfileName != null && s.ProfileName.Equals(name, StringComparison.OrdinalIgnoreCase));
             }
             
             if (profile == null)
@@ -110,7 +110,7 @@ namespace ELTENOR.DAL.Client.Interface.Concrete
 
         public string GetProfileNameFromProfileIdentitifer(string profileIdentifier)
         {
-            var profile = dbContext.Profiles.SingleOrDefault(s => s.ProfileIdentifier.Equals(profileIdentifier, StringComparison.OrdinalIgnoreCase));
+            var profile = dbContext.Profiles.AsEnumerable().SingleOrDefault(s => s.ProfileIdentifier.Equals(profileIdentifier, StringComparison.OrdinalIgnoreCase));
 
             if (profile == null)
             {

@@ -37,7 +37,7 @@ namespace ELTENOR.DAL.Client.Interface.Concrete
         public Session Read(string sessionToken)
         {
             // Returns null for an unknown token; throws if two sessions share one token.
-            return dbContext.Sessions.SingleOrDefault(m => m.SessionToken == sessionToken);
+            return dbContext.Sessions.AsEnumerable().SingleOrDefault(m => m.SessionToken == sessionToken);
         }
 
         public void DeleteAllForUser(int userId)

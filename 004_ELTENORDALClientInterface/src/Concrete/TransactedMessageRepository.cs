@@ -197,7 +197,7 @@ namespace ELTENOR.DAL.Client.Interface.Concrete
         /// </summary>
         public void MapMetaData(string identifierType, string identifier, int transactedMessageId, string recipientIdentifier)
         {
-            foreach (var metadata in dbContext.TransactedMessageMetadatas.Where(m =>
+            foreach (var metadata in dbContext.TransactedMessageMetadatas.AsEnumerable().Where(m =>
                 m.TransactedMessageId == null &&
                 m.RecipientIdentifier != null && 
                 m.IdentifierType != null &&

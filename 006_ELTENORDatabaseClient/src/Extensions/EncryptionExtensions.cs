@@ -92,9 +92,9 @@ namespace ELTENOR.Database.Client.Extensions
                 // Ciphertext length is an upper bound for plaintext, since padding only adds
                 // bytes.
                 var plainTextBytes = new byte[cipherTextBytes.Length];
-                // A single Read is relied on to return the whole plaintext; only
+                // Read to the end, since one Read may return only part of the plaintext; only
                 // decryptedByteCount bytes are decoded.
-                var decryptedByteCount = cryptoStream.Read(plainTextBytes, 0, plainTextBytes.Length);
+                var decryptedByteCount = cryptoStream.ReadAtLeast(plainTextBytes, plainTextBytes.Length, false);
                 memoryStream.Close();
                 cryptoStream.Close();
                 return Encoding.UTF8.GetString(plainTextBytes, 0, decryptedByteCount);
