@@ -37,6 +37,7 @@ namespace ELTENOR.Client.Services
         {
             while (!stoppingToken.IsCancellationRequested)
             {
+                await Task.Delay(TimeSpan.FromSeconds(_frequencySeconds), stoppingToken);
                 try
                 {
                     PickupFiles();
@@ -45,7 +46,6 @@ namespace ELTENOR.Client.Services
                 {
                     Log.Error(ex, "Unable to pick up files");
                 }
-                await Task.Delay(TimeSpan.FromSeconds(_frequencySeconds), stoppingToken);
             }
         }
 
