@@ -65,7 +65,12 @@ namespace ELTENOR.Tests
 
         public static UnitOfWork UnitOfWork() => new UnitOfWork(Context(), null);
 
-        public static IHost StartWeb(string connectionString, params string[] arguments)
+        public static IHost StartWeb(string connectionString, params string[] arguments) => StartWeb(connectionString, false, arguments);
+
+        /// <summary>
+        /// The web host over the database, in memory or, with kestrel, listening on its Url.
+        /// </summary>
+        public static IHost StartWeb(string connectionString, bool kestrel, params string[] arguments)
         {
             var args = new[]
             {
@@ -75,7 +80,8 @@ namespace ELTENOR.Tests
                 "--Logging:LogDirectory=" + System.IO.Path.Combine(AppContext.BaseDirectory, "logs")
             }.Concat(new[] { "FilePickup", "FolderManagement", "ProfilePublish", "LiteAccountPublish", "FormPublish", "HealthCheckPublish", "HealthStatus", "AtlasDelayedCall", "ProfileUpdate", "LoopbackConnectionCheck", "ValidateTokens", "Cloudflare", "Failsafe" }
                 .Select(m => "--Frequencies:" + m + "=3600")).Concat(arguments).ToArray();
-            var host = Program.CreateHostBuilder(args).ConfigureWebHost(w => w.UseTestServer()).Build();
+            var builder = Program.CreateHostBuilder(args);
+            var host = (kestrel ? builder : builder.ConfigureWebHost(w => w.UseTestServer())).Build();
             host.Start();
             return host;
         }
