@@ -16,7 +16,7 @@ case "${1:-start}" in
       su postgres -c "$BIN/initdb -D $PGDATA -A trust -U postgres" >/dev/null
     fi
     su postgres -c "$BIN/pg_ctl -D $PGDATA status" >/dev/null && exit 0
-    su postgres -c "$BIN/pg_ctl -D $PGDATA -o '-p $PGPORT -k /tmp -c listen_addresses=127.0.0.1' -l $PGDATA/log -w start" ;;
+    su postgres -c "$BIN/pg_ctl -D $PGDATA -o '-p $PGPORT -k /tmp -c listen_addresses=127.0.0.1 -c max_connections=300' -l $PGDATA/log -w start" ;;
   stop)
     su postgres -c "$BIN/pg_ctl -D $PGDATA -m fast -w stop" ;;
 esac

@@ -33,7 +33,7 @@ INI
 fi
 cd "$APP"
 nohup dotnet ELTENOR.dll --ConnectionStrings:DefaultConnection="$DB" --Url=http://127.0.0.1:5080 \
-  --WanIPLookupUrl=https://atlas.nimbus.test:5443/wanip "$@" > run.log 2>&1 &
+  --WanIPLookupUrl=https://atlas.nimbus.test:5443/wanip --CloudflaredPath="$PWD/../../stubs/cloudflared/cloudflared" "$@" > run.log 2>&1 &
 echo $! > ../app.pid
 for _ in $(seq 120); do
   curl -sf -o /dev/null http://127.0.0.1:5080/swagger/v1/swagger.json && break

@@ -31,6 +31,8 @@ namespace ELTENOR.Tests
 
         public static string NewDatabase()
         {
+            // Each test has its own database: the pools of earlier ones are let go
+            Npgsql.NpgsqlConnection.ClearAllPools();
             var connectionString = Server + ";Database=eltenor_test_" + Guid.NewGuid().ToString("N");
             DatabaseContext.ConnectionString = connectionString;
             DatabaseContext.AppEncryptionKey = "test-application-key";

@@ -31,6 +31,7 @@ namespace ELTENOR.Services
         {
             while (!stoppingToken.IsCancellationRequested)
             {
+                await Task.Delay(TimeSpan.FromSeconds(_frequencySeconds), stoppingToken);
                 try
                 {
                     Update();
@@ -39,7 +40,6 @@ namespace ELTENOR.Services
                 {
                     Log.Error(ex, "Unable to update the address book from Atlas");
                 }
-                await Task.Delay(TimeSpan.FromSeconds(_frequencySeconds), stoppingToken);
             }
         }
 
