@@ -168,6 +168,7 @@ namespace ELTENOR.Tests
 
         public void Dispose()
         {
+            _host.StopAsync().Wait();
             _host.Dispose();
             if (Directory.Exists(_folders)) Directory.Delete(_folders, true);
         }

@@ -109,6 +109,7 @@ namespace ELTENOR.Tests
 
         public void Dispose()
         {
+            _host.StopAsync().Wait();
             _host.Dispose();
             Directory.Delete(_folders, true);
         }

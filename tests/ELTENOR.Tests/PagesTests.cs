@@ -105,6 +105,7 @@ namespace ELTENOR.Tests
 
         public void Dispose()
         {
+            _host?.StopAsync().Wait();
             _host?.Dispose();
         }
     }

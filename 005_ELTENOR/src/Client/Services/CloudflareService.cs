@@ -50,7 +50,8 @@ namespace ELTENOR.Client.Services
 
             using var scope = ScopeFactory.CreateScope();
             var settings = scope.ServiceProvider.GetRequiredService<IUnitOfWork>().SettingRepository;
-            var hostname = settings.GetSetting("EndpointId").Value + "." + settings.GetSetting("PrivateNetworkDomain").Value;
+            // The domain setting may carry a port, which is no part of the tunnel's host name
+            var hostname = settings.GetSetting("EndpointId").Value + "." + settings.GetSetting("PrivateNetworkDomain").Value.Split(':')[0];
             var url = "http://127.0.0.1:" + settings.GetSetting("RunningServerPort").Value;
             Log.Information("Starting Cloudflare tunnel for > {0} < to > {1} <", hostname, url);
             _tunnel = Process.Start(new ProcessStartInfo(_cloudflaredPath, new[] { "tunnel", "--hostname", hostname, "--url", url }) { UseShellExecute = false });
