@@ -1,12 +1,9 @@
 using System;
 using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using ELTENOR.DAL.Client.Interface;
 using ELTENOR.Shared.Models;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json;
 using Serilog;
 
@@ -16,29 +13,21 @@ namespace ELTENOR.Services
     /// Replays each call the central server could not take at the time, by its CallName and
     /// CallData, and deletes it once it succeeds.
     /// </summary>
-    public class AtlasDelayedCallService : BackgroundService
+    public class AtlasDelayedCallService : IntervalBackgroundService
     {
-        private readonly IServiceScopeFactory _scopeFactory;
-        private readonly int _frequencySeconds;
-
         public AtlasDelayedCallService(IServiceScopeFactory scopeFactory, IConfiguration configuration)
+            : base(scopeFactory, configuration, "AtlasDelayedCall", 60)
         {
-            _scopeFactory = scopeFactory;
-            _frequencySeconds = configuration.GetValue("Frequencies:AtlasDelayedCall", 60);
         }
 
-        protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+        protected override void Pass()
         {
-            while (!stoppingToken.IsCancellationRequested)
-            {
-                Replay();
-                await Task.Delay(TimeSpan.FromSeconds(_frequencySeconds), stoppingToken);
-            }
+            Replay();
         }
 
         public void Replay()
         {
-            using var scope = _scopeFactory.CreateScope();
+            using var scope = ScopeFactory.CreateScope();
             var unitOfWork = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
             var atlasClient = scope.ServiceProvider.GetAtlasClient(unitOfWork);
             foreach (var call in unitOfWork.AtlasDelayedCallRepository.Get().ToList())

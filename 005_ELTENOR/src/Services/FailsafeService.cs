@@ -1,11 +1,8 @@
 using System;
 using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using ELTENOR.DAL.Client.Interface;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using Serilog;
 
 namespace ELTENOR.Services
@@ -14,38 +11,24 @@ namespace ELTENOR.Services
     /// Fails transfers left in progress past a limit (Failsafe:TransferLimitHours, default 24), as
     /// ClearInflightFiles does for all of them at start, so none stays open for good.
     /// </summary>
-    public class FailsafeService : BackgroundService
+    public class FailsafeService : IntervalBackgroundService
     {
-        private readonly IServiceScopeFactory _scopeFactory;
-        private readonly int _frequencySeconds;
         private readonly int _limitHours;
 
         public FailsafeService(IServiceScopeFactory scopeFactory, IConfiguration configuration)
+            : base(scopeFactory, configuration, "Failsafe", 600)
         {
-            _scopeFactory = scopeFactory;
-            _frequencySeconds = configuration.GetValue("Frequencies:Failsafe", 600);
             _limitHours = configuration.GetValue("Failsafe:TransferLimitHours", 24);
         }
 
-        protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+        protected override void Pass()
         {
-            while (!stoppingToken.IsCancellationRequested)
-            {
-                try
-                {
-                    FailStaleTransfers();
-                }
-                catch (Exception ex)
-                {
-                    Log.Error(ex, "Failsafe check failed");
-                }
-                await Task.Delay(TimeSpan.FromSeconds(_frequencySeconds), stoppingToken);
-            }
+            FailStaleTransfers();
         }
 
         public void FailStaleTransfers()
         {
-            using var scope = _scopeFactory.CreateScope();
+            using var scope = ScopeFactory.CreateScope();
             var unitOfWork = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
             var limit = DateTime.UtcNow.AddHours(-_limitHours);
             var failed = unitOfWork.StatusRepository.Get("FAILED").Id;

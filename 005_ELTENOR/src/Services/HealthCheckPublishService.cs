@@ -3,13 +3,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using ELTENOR.Client.Services;
 using ELTENOR.DAL.Client.Interface;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using Serilog;
 
 namespace ELTENOR.Services
@@ -18,36 +15,21 @@ namespace ELTENOR.Services
     /// Sends the health figures to the central server, each computed from the database, the
     /// folders and the settings.
     /// </summary>
-    public class HealthCheckPublishService : BackgroundService
+    public class HealthCheckPublishService : IntervalBackgroundService
     {
-        private readonly IServiceScopeFactory _scopeFactory;
-        private readonly int _frequencySeconds;
-
         public HealthCheckPublishService(IServiceScopeFactory scopeFactory, IConfiguration configuration)
+            : base(scopeFactory, configuration, "HealthCheckPublish", 300)
         {
-            _scopeFactory = scopeFactory;
-            _frequencySeconds = configuration.GetValue("Frequencies:HealthCheckPublish", 300);
         }
 
-        protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+        protected override void Pass()
         {
-            while (!stoppingToken.IsCancellationRequested)
-            {
-                try
-                {
-                    Publish();
-                }
-                catch (Exception ex)
-                {
-                    Log.Error(ex, "Unable to publish health check");
-                }
-                await Task.Delay(TimeSpan.FromSeconds(_frequencySeconds), stoppingToken);
-            }
+            Publish();
         }
 
         public void Publish()
         {
-            using var scope = _scopeFactory.CreateScope();
+            using var scope = ScopeFactory.CreateScope();
             var unitOfWork = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
             Func<string, string> setting = key => unitOfWork.SettingRepository.GetSetting(key).Value;
 

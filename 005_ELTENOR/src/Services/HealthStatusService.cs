@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Threading;
-using System.Threading.Tasks;
 using ELTENOR.DAL.Client.Interface;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using Serilog;
 
 namespace ELTENOR.Services
@@ -15,26 +12,19 @@ namespace ELTENOR.Services
     /// Checks what the program needs (the database, the folders, the central server); the status
     /// message is what the health check sends.
     /// </summary>
-    public class HealthStatusService : BackgroundService
+    public class HealthStatusService : IntervalBackgroundService
     {
         public static string HealthStatusMessage { get; private set; } = "UNKNOWN";
 
-        private readonly IServiceScopeFactory _scopeFactory;
-        private readonly int _frequencySeconds;
 
         public HealthStatusService(IServiceScopeFactory scopeFactory, IConfiguration configuration)
+            : base(scopeFactory, configuration, "HealthStatus", 60)
         {
-            _scopeFactory = scopeFactory;
-            _frequencySeconds = configuration.GetValue("Frequencies:HealthStatus", 60);
         }
 
-        protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+        protected override void Pass()
         {
-            while (!stoppingToken.IsCancellationRequested)
-            {
-                HealthStatusMessage = Check();
-                await Task.Delay(TimeSpan.FromSeconds(_frequencySeconds), stoppingToken);
-            }
+            HealthStatusMessage = Check();
         }
 
         public string Check()
@@ -42,7 +32,7 @@ namespace ELTENOR.Services
             var problems = new List<string>();
             try
             {
-                using var scope = _scopeFactory.CreateScope();
+                using var scope = ScopeFactory.CreateScope();
                 var unitOfWork = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
                 foreach (var folder in new[] { "FilePickupDirectory", "FileDropDirectory" })
                 {

@@ -1,11 +1,8 @@
 using System;
 using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using ELTENOR.DAL.Client.Interface;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using Serilog;
 
 namespace ELTENOR.Services
@@ -14,29 +11,21 @@ namespace ELTENOR.Services
     /// Publishes the lite accounts not yet published, and removes those pending delete once the
     /// central server has them.
     /// </summary>
-    public class LiteAccountPublishService : BackgroundService
+    public class LiteAccountPublishService : IntervalBackgroundService
     {
-        private readonly IServiceScopeFactory _scopeFactory;
-        private readonly int _frequencySeconds;
-
         public LiteAccountPublishService(IServiceScopeFactory scopeFactory, IConfiguration configuration)
+            : base(scopeFactory, configuration, "LiteAccountPublish", 300)
         {
-            _scopeFactory = scopeFactory;
-            _frequencySeconds = configuration.GetValue("Frequencies:LiteAccountPublish", 300);
         }
 
-        protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+        protected override void Pass()
         {
-            while (!stoppingToken.IsCancellationRequested)
-            {
-                Publish();
-                await Task.Delay(TimeSpan.FromSeconds(_frequencySeconds), stoppingToken);
-            }
+            Publish();
         }
 
         public void Publish()
         {
-            using var scope = _scopeFactory.CreateScope();
+            using var scope = ScopeFactory.CreateScope();
             var unitOfWork = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
             foreach (var account in unitOfWork.LiteAccountRepository.Get(true).Where(m => !m.Published).ToList())
             {

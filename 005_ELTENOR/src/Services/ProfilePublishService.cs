@@ -1,10 +1,7 @@
 using System;
-using System.Threading;
-using System.Threading.Tasks;
 using ELTENOR.DAL.Client.Interface;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using Serilog;
 
 namespace ELTENOR.Services
@@ -12,36 +9,21 @@ namespace ELTENOR.Services
     /// <summary>
     /// Publishes the local profile to the central server.
     /// </summary>
-    public class ProfilePublishService : BackgroundService
+    public class ProfilePublishService : IntervalBackgroundService
     {
-        private readonly IServiceScopeFactory _scopeFactory;
-        private readonly int _frequencySeconds;
-
         public ProfilePublishService(IServiceScopeFactory scopeFactory, IConfiguration configuration)
+            : base(scopeFactory, configuration, "ProfilePublish", 3600)
         {
-            _scopeFactory = scopeFactory;
-            _frequencySeconds = configuration.GetValue("Frequencies:ProfilePublish", 3600);
         }
 
-        protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+        protected override void Pass()
         {
-            while (!stoppingToken.IsCancellationRequested)
-            {
-                try
-                {
-                    Publish();
-                }
-                catch (Exception ex)
-                {
-                    Log.Error(ex, "Unable to publish the local profile");
-                }
-                await Task.Delay(TimeSpan.FromSeconds(_frequencySeconds), stoppingToken);
-            }
+            Publish();
         }
 
         public void Publish()
         {
-            using var scope = _scopeFactory.CreateScope();
+            using var scope = ScopeFactory.CreateScope();
             var unitOfWork = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
             unitOfWork.ProfileRepository.PublishToCentral(unitOfWork.ProfileRepository.GetLocalProfile());
             Log.Information("Local profile published");

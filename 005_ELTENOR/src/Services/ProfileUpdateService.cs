@@ -1,12 +1,9 @@
 using System;
 using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using ELTENOR.DAL.Client.Interface;
 using ELTENOR.Shared.Models;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using Serilog;
 
 namespace ELTENOR.Services
@@ -15,37 +12,23 @@ namespace ELTENOR.Services
     /// Updates the address book's profiles with what the central server has changed since the
     /// last pass.
     /// </summary>
-    public class ProfileUpdateService : BackgroundService
+    public class ProfileUpdateService : IntervalBackgroundService
     {
-        private readonly IServiceScopeFactory _scopeFactory;
-        private readonly int _frequencySeconds;
         private DateTime _lastUpdated = DateTime.MinValue;
 
         public ProfileUpdateService(IServiceScopeFactory scopeFactory, IConfiguration configuration)
+            : base(scopeFactory, configuration, "ProfileUpdate", 3600, true)
         {
-            _scopeFactory = scopeFactory;
-            _frequencySeconds = configuration.GetValue("Frequencies:ProfileUpdate", 3600);
         }
 
-        protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+        protected override void Pass()
         {
-            while (!stoppingToken.IsCancellationRequested)
-            {
-                await Task.Delay(TimeSpan.FromSeconds(_frequencySeconds), stoppingToken);
-                try
-                {
-                    Update();
-                }
-                catch (Exception ex)
-                {
-                    Log.Error(ex, "Unable to update the address book from Atlas");
-                }
-            }
+            Update();
         }
 
         public void Update()
         {
-            using var scope = _scopeFactory.CreateScope();
+            using var scope = ScopeFactory.CreateScope();
             var unitOfWork = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
             var atlasClient = scope.ServiceProvider.GetAtlasClient(unitOfWork);
             var profiles = unitOfWork.ProfileRepository.GetProfiles().Where(m => !m.IsMyProfile).ToList();

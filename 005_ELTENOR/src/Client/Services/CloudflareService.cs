@@ -3,9 +3,9 @@ using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
 using ELTENOR.DAL.Client.Interface;
+using ELTENOR.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using Serilog;
 
 namespace ELTENOR.Client.Services
@@ -14,37 +14,18 @@ namespace ELTENOR.Client.Services
     /// Starts the tunnel program (CloudflaredPath) for this endpoint's host to 127.0.0.1 at
     /// RunningServerPort, and starts it again whenever it has exited.
     /// </summary>
-    public class CloudflareService : BackgroundService
+    public class CloudflareService : IntervalBackgroundService
     {
-        protected readonly IServiceScopeFactory ScopeFactory;
         private readonly string _cloudflaredPath;
-        private readonly int _frequencySeconds;
         private Process _tunnel;
 
         public CloudflareService(IServiceScopeFactory scopeFactory, IConfiguration configuration)
+            : base(scopeFactory, configuration, "Cloudflare", 30)
         {
-            ScopeFactory = scopeFactory;
             _cloudflaredPath = configuration.GetValue("CloudflaredPath", "cloudflared");
-            _frequencySeconds = configuration.GetValue("Frequencies:Cloudflare", 30);
         }
 
-        protected override async Task ExecuteAsync(CancellationToken stoppingToken)
-        {
-            while (!stoppingToken.IsCancellationRequested)
-            {
-                try
-                {
-                    Watch();
-                }
-                catch (Exception ex)
-                {
-                    Log.Error(ex, "Unable to start the Cloudflare tunnel");
-                }
-                await Task.Delay(TimeSpan.FromSeconds(_frequencySeconds), stoppingToken);
-            }
-        }
-
-        protected virtual void Watch()
+        protected override void Pass()
         {
             if (_tunnel != null && !_tunnel.HasExited) return;
 

@@ -17,9 +17,9 @@ namespace ELTENOR.Client.Services
         {
         }
 
-        protected override void Watch()
+        protected override void Pass()
         {
-            base.Watch();
+            base.Pass();
 
             using var scope = ScopeFactory.CreateScope();
             var host = new Uri(scope.ServiceProvider.GetRequiredService<IUnitOfWork>().EndpointRepository.GetCentralEndpoint()).Host;

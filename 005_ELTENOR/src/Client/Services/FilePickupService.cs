@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using ELTENOR.DAL.Client.Interface;
 using ELTENOR.Database.Client.Entities;
 using ELTENOR.RulesEngine;
@@ -12,7 +10,6 @@ using ELTENOR.Shared.Models;
 using ELTENOR.Shared.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json;
 using Serilog;
 
@@ -22,36 +19,21 @@ namespace ELTENOR.Client.Services
     /// Sends each file in a pickup folder to the endpoint of the profile the folder is named after,
     /// or to the central server for a lite account's folder.
     /// </summary>
-    public class FilePickupService : BackgroundService
+    public class FilePickupService : IntervalBackgroundService
     {
-        private readonly IServiceScopeFactory _scopeFactory;
-        private readonly int _frequencySeconds;
-
         public FilePickupService(IServiceScopeFactory scopeFactory, IConfiguration configuration)
+            : base(scopeFactory, configuration, "FilePickup", 10, true)
         {
-            _scopeFactory = scopeFactory;
-            _frequencySeconds = configuration.GetValue("Frequencies:FilePickup", 10);
         }
 
-        protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+        protected override void Pass()
         {
-            while (!stoppingToken.IsCancellationRequested)
-            {
-                await Task.Delay(TimeSpan.FromSeconds(_frequencySeconds), stoppingToken);
-                try
-                {
-                    PickupFiles();
-                }
-                catch (Exception ex)
-                {
-                    Log.Error(ex, "Unable to pick up files");
-                }
-            }
+            PickupFiles();
         }
 
         public void PickupFiles()
         {
-            using var scope = _scopeFactory.CreateScope();
+            using var scope = ScopeFactory.CreateScope();
             var unitOfWork = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
             var pickupDirectory = unitOfWork.SettingRepository.GetSetting("FilePickupDirectory").Value;
             if (!Directory.Exists(pickupDirectory)) return;

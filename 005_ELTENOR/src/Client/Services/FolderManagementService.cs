@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using ELTENOR.DAL.Client.Interface;
+using ELTENOR.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using Serilog;
 
 namespace ELTENOR.Client.Services
@@ -16,38 +14,24 @@ namespace ELTENOR.Client.Services
     /// Keeps a pickup and a drop folder for each address-book profile (by ProfileName) and each
     /// lite account (by EmailAddress), and counts the folders that match neither.
     /// </summary>
-    public class FolderManagementService : BackgroundService
+    public class FolderManagementService : IntervalBackgroundService
     {
         public static int OrphanFolderCount { get; private set; }
 
-        private readonly IServiceScopeFactory _scopeFactory;
-        private readonly int _frequencySeconds;
 
         public FolderManagementService(IServiceScopeFactory scopeFactory, IConfiguration configuration)
+            : base(scopeFactory, configuration, "FolderManagement", 60)
         {
-            _scopeFactory = scopeFactory;
-            _frequencySeconds = configuration.GetValue("Frequencies:FolderManagement", 60);
         }
 
-        protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+        protected override void Pass()
         {
-            while (!stoppingToken.IsCancellationRequested)
-            {
-                try
-                {
-                    ManageFolders();
-                }
-                catch (Exception ex)
-                {
-                    Log.Error(ex, "Unable to manage the hotfolders");
-                }
-                await Task.Delay(TimeSpan.FromSeconds(_frequencySeconds), stoppingToken);
-            }
+            ManageFolders();
         }
 
         public void ManageFolders()
         {
-            using var scope = _scopeFactory.CreateScope();
+            using var scope = ScopeFactory.CreateScope();
             var unitOfWork = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
             var names = unitOfWork.ProfileRepository.GetProfiles().Where(m => !m.IsMyProfile).Select(m => m.ProfileName)
                 .Concat(unitOfWork.LiteAccountRepository.Get(false).Select(m => m.EmailAddress))

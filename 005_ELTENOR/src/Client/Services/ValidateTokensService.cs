@@ -1,10 +1,8 @@
 using System;
-using System.Threading;
-using System.Threading.Tasks;
 using ELTENOR.DAL.Client.Interface;
+using ELTENOR.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json.Linq;
 using RestSharp;
 using Serilog;
@@ -15,36 +13,21 @@ namespace ELTENOR.Client.Services
     /// Checks the service token against the central server; when it is empty or refused, obtains
     /// one with the shared service token and stores it.
     /// </summary>
-    public class ValidateTokensService : BackgroundService
+    public class ValidateTokensService : IntervalBackgroundService
     {
-        private readonly IServiceScopeFactory _scopeFactory;
-        private readonly int _frequencySeconds;
-
         public ValidateTokensService(IServiceScopeFactory scopeFactory, IConfiguration configuration)
+            : base(scopeFactory, configuration, "ValidateTokens", 3600)
         {
-            _scopeFactory = scopeFactory;
-            _frequencySeconds = configuration.GetValue("Frequencies:ValidateTokens", 3600);
         }
 
-        protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+        protected override void Pass()
         {
-            while (!stoppingToken.IsCancellationRequested)
-            {
-                try
-                {
-                    Validate();
-                }
-                catch (Exception ex)
-                {
-                    Log.Error(ex, "Unable to validate the service token");
-                }
-                await Task.Delay(TimeSpan.FromSeconds(_frequencySeconds), stoppingToken);
-            }
+            Validate();
         }
 
         public void Validate()
         {
-            using var scope = _scopeFactory.CreateScope();
+            using var scope = ScopeFactory.CreateScope();
             var unitOfWork = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
             var settings = unitOfWork.SettingRepository;
             var client = new RestClient(new Uri(unitOfWork.EndpointRepository.GetCentralEndpoint())) { Timeout = 30000 };
