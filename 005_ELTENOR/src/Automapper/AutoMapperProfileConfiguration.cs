@@ -1,15 +1,9 @@
-using ELTENOR.Shared.Models;
-
 namespace ELTENOR.Automapper
 {
     /// <summary>
-    /// The web application's maps, from stored profiles to the brief profile.
+    /// The web application's maps: those of the shared profile (stored profile to brief profile).
     /// </summary>
-    public class AutoMapperProfileConfiguration : AutoMapper.Profile
+    public class AutoMapperProfileConfiguration : Shared.Automapper.AutoMapperProfileConfiguration
     {
-        public AutoMapperProfileConfiguration()
-        {
-            CreateMap<Database.Client.Entities.Profile, BriefProfile>();
-        }
     }
 }
