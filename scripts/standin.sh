@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Starts (or stops) stubs/PrivateNetwork on this machine: a certificate for *.DOMAIN made with
-# openssl (the program trusts it through SSL_CERT_FILE=run/standin/cert.pem), the central server
+# openssl (the program trusts it through SSL_CERT_FILE=run/standin/trusted.pem, which adds it to
+# the system's authorities), the central server
 # and the given endpoint identifiers mapped to 127.0.0.1 in /etc/hosts, and the server on PORT.
 # Usage: standin.sh start [IDENTIFIER...] | standin.sh map IDENTIFIER... | standin.sh stop
 set -eu
@@ -22,6 +23,8 @@ case "${1:-start}" in
         -addext "subjectAltName=DNS:$DOMAIN,DNS:*.$DOMAIN" -addext "basicConstraints=critical,CA:TRUE" \
         -keyout "$DIR/key.pem" -out "$DIR/cert.pem" 2>/dev/null
     fi
+    # The system's authorities and the stand-in's certificate: what SSL_CERT_FILE points at
+    cat /etc/ssl/certs/ca-certificates.crt "$DIR/cert.pem" > "$DIR/trusted.pem" 2>/dev/null || cp "$DIR/cert.pem" "$DIR/trusted.pem"
     # The central server, and the endpoints the tests and the README's tries use
     map atlas 11111111-1111-4111-8111-111111111111 22222222-2222-4222-8222-222222222222 33333333-3333-4333-8333-333333333333 "$@"
     if [ -f "$DIR/pid" ] && kill -0 "$(cat "$DIR/pid")" 2>/dev/null; then exit 0; fi

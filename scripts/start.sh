@@ -5,7 +5,7 @@
 set -eu
 cd "$(dirname "$0")/.."
 export PGPORT=${PGPORT:-55432}
-export SSL_CERT_FILE=$PWD/run/standin/cert.pem
+export SSL_CERT_FILE=$PWD/run/standin/trusted.pem
 APP=$PWD/run/app
 DB="Host=127.0.0.1;Port=$PGPORT;Username=postgres;Database=${ELTENOR_DB:-eltenor}"
 if [ "${1:-}" = stop ]; then
