@@ -27,10 +27,8 @@ namespace ELTENOR.Tests
 
         public ApiTests()
         {
-            var settings = TestEnvironment.NetworkSettings();
+            var settings = TestEnvironment.FolderSettings(_folders);
             settings["ApiKey"] = "test-api-key";
-            settings["FilePickupDirectory"] = Path.Combine(_folders, "pickup");
-            settings["FileDropDirectory"] = Path.Combine(_folders, "drop");
             _host = TestEnvironment.StartWeb(TestEnvironment.SeededDatabase(settings));
             _client = _host.GetTestClient();
             _client.DefaultRequestHeaders.Add("X-API-USER", "test-api-key");

@@ -24,9 +24,7 @@ namespace ELTENOR.Tests
 
         public BackgroundServiceTests()
         {
-            var settings = TestEnvironment.NetworkSettings();
-            settings["FilePickupDirectory"] = Path.Combine(_folders, "pickup");
-            settings["FileDropDirectory"] = Path.Combine(_folders, "drop");
+            var settings = TestEnvironment.FolderSettings(_folders);
             settings["EnablePrivateNetwork"] = "true";
             settings["SharedServiceTokenClientId"] = "shared-client-id";
             settings["SharedServiceTokenSecret"] = "shared-client-secret";

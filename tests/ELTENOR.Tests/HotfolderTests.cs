@@ -21,9 +21,7 @@ namespace ELTENOR.Tests
 
         public HotfolderTests()
         {
-            var settings = TestEnvironment.NetworkSettings();
-            settings["FilePickupDirectory"] = Path.Combine(_folders, "pickup");
-            settings["FileDropDirectory"] = Path.Combine(_folders, "drop");
+            var settings = TestEnvironment.FolderSettings(_folders);
             _host = TestEnvironment.StartWeb(TestEnvironment.SeededDatabase(settings));
         }
 

@@ -63,6 +63,17 @@ namespace ELTENOR.Tests
             { "EndpointId", LocalEndpoint }
         };
 
+        /// <summary>
+        /// The network settings, with the pickup and drop folders under the given folder.
+        /// </summary>
+        public static Dictionary<string, string> FolderSettings(string folders)
+        {
+            var settings = NetworkSettings();
+            settings["FilePickupDirectory"] = System.IO.Path.Combine(folders, "pickup");
+            settings["FileDropDirectory"] = System.IO.Path.Combine(folders, "drop");
+            return settings;
+        }
+
         public static DatabaseContext Context() => new DatabaseContext.DataContextFactory(null).CreateDbContext(null);
 
         public static UnitOfWork UnitOfWork() => new UnitOfWork(Context(), null);
