@@ -38,5 +38,5 @@ case "${1:-start}" in
   map)
     shift; map "$@" ;;
   stop)
-    [ -f "$DIR/pid" ] && kill "$(cat "$DIR/pid")" 2>/dev/null; rm -f "$DIR/pid" ;;
+    [ -f "$DIR/pid" ] && kill "$(cat "$DIR/pid")" 2>/dev/null || true; rm -f "$DIR/pid" ;;
 esac

@@ -9,7 +9,7 @@ export SSL_CERT_FILE=$PWD/run/standin/trusted.pem
 APP=$PWD/run/app
 DB="Host=127.0.0.1;Port=$PGPORT;Username=postgres;Database=${ELTENOR_DB:-eltenor}"
 if [ "${1:-}" = stop ]; then
-  [ -f run/app.pid ] && kill "$(cat run/app.pid)" 2>/dev/null; rm -f run/app.pid
+  [ -f run/app.pid ] && kill "$(cat run/app.pid)" 2>/dev/null || true; rm -f run/app.pid
   scripts/standin.sh stop; scripts/postgres.sh stop; exit 0
 fi
 scripts/postgres.sh start
