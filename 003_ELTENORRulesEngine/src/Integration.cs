@@ -44,6 +44,7 @@ namespace ELTENOR.RulesEngine
             {
                 return null;
             }
+            Mapper.Reset();
             Mapper.Initialize(cfg =>
             {
                 cfg.AddProfile(new AutoMapperProfileConfiguration());

@@ -44,7 +44,7 @@ namespace ELTENOR.Tests
         }
 
         [Fact]
-        public void RuleCallingIntegrationLeavesASuccessfulExecutionWithItsDetails()
+        public void RuleCallingIntegrationTwiceLeavesSuccessfulExecutionsWithTheirDetails()
         {
             TestEnvironment.SeededDatabase(new Dictionary<string, string> { { "EndpointId", "local-endpoint" } });
             using (var context = TestEnvironment.Context())
@@ -55,6 +55,8 @@ namespace ELTENOR.Tests
             AddRule(EntryPoint + " { var settings = Integration.GetSettings(); " +
                 "return new RuleReturn { Success = true, AbortTransfer = false, Details = settings[\"EndpointId\"] + \"|\" + Integration.AddressBookSearch(\"partner\").LegalName + \"|\" + (Integration.AddressBookSearch(\"nobody\") == null) + \"|\" + Integration.GetPickupPathForProfile(\"partner\") }; }");
 
+            // Twice in one process: the static mapper is initialized on every call
+            Assert.True(Assert.Single(RunAll()).ExecutionSuccessful);
             var execution = Assert.Single(RunAll());
             Assert.True(execution.ExecutionSuccessful, execution.ExecutionError);
             Assert.True(execution.Success);
