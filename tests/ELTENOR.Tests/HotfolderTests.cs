@@ -59,6 +59,7 @@ namespace ELTENOR.Tests
             Service<FilePickupService>().PickupFiles();
 
             Assert.False(File.Exists(file));
+            Assert.Empty(Directory.GetFiles(Path.Combine(_folders, "working"), "*", SearchOption.AllDirectories));
             var received = StandIn.State()["received"][TestEnvironment.PartnerEndpoint].Single(m => (string)m["fileName"] == Path.GetFileName(file));
             Assert.Equal(content, Convert.FromBase64String((string)received["content"]));
             Assert.Equal(TestEnvironment.LocalEndpoint, (string)received["sender"]);
@@ -74,7 +75,7 @@ namespace ELTENOR.Tests
         }
 
         [Fact]
-        public void AbortingRuleLeavesTheFileUnsentAndItsMessageFailed()
+        public void FileStoppedByARuleIsUnsentAndFailedOnceOverSeveralPasses()
         {
             using (var unitOfWork = TestEnvironment.UnitOfWork())
             {
@@ -86,9 +87,9 @@ namespace ELTENOR.Tests
                 unitOfWork.Complete();
             }
             var file = WaitingFile(TestEnvironment.PartnerEndpoint, "Hotfolder Partner");
-            Service<FilePickupService>().PickupFiles();
+            for (var pass = 0; pass < 3; pass++) Service<FilePickupService>().PickupFiles();
 
-            Assert.True(File.Exists(file));
+            Assert.False(File.Exists(file));
             Assert.DoesNotContain(StandIn.State()["received"][TestEnvironment.PartnerEndpoint] ?? new Newtonsoft.Json.Linq.JArray(), m => (string)m["fileName"] == Path.GetFileName(file));
             using var context = TestEnvironment.Context();
             Assert.Equal("FAILED", Status(context, context.TransactedMessages.Single()));

@@ -71,6 +71,7 @@ namespace ELTENOR.Tests
             var settings = NetworkSettings();
             settings["FilePickupDirectory"] = System.IO.Path.Combine(folders, "pickup");
             settings["FileDropDirectory"] = System.IO.Path.Combine(folders, "drop");
+            settings["WorkingDirectory"] = System.IO.Path.Combine(folders, "working");
             return settings;
         }
 

@@ -37,6 +37,7 @@ namespace ELTENOR.Client.Services
             var unitOfWork = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
             var pickupDirectory = unitOfWork.SettingRepository.GetSetting("FilePickupDirectory").Value;
             if (!Directory.Exists(pickupDirectory)) return;
+            var workingDirectory = unitOfWork.SettingRepository.GetSetting("WorkingDirectory").Value;
 
             foreach (var folder in Directory.GetDirectories(pickupDirectory))
             {
@@ -68,7 +69,11 @@ namespace ELTENOR.Client.Services
                     }
                     foreach (var file in files)
                     {
-                        SendFile(scope.ServiceProvider, unitOfWork, transfer, file, recipient, liteAccount);
+                        // In flight a file lives in the working directory, so one that fails is not taken again
+                        var workingFile = Path.Combine(workingDirectory, Guid.NewGuid().ToString("N"), Path.GetFileName(file));
+                        Directory.CreateDirectory(Path.GetDirectoryName(workingFile));
+                        File.Move(file, workingFile);
+                        SendFile(scope.ServiceProvider, unitOfWork, transfer, workingFile, recipient, liteAccount);
                     }
                 }
 
@@ -126,7 +131,7 @@ namespace ELTENOR.Client.Services
                 Report(unitOfWork, nameof(atlasClient.BeginTransfer), new AtlasBeginTransferModel { Sender = sender, Receiver = recipient, FileName = message.FileName, FileSize = message.FileSize, FileHash = fileHash, StartedAt = message.StartedAt }, m => atlasClient.BeginTransfer(m));
                 if (transfer.SendFile(file, fileHash, sender, liteAccount?.EmailAddress))
                 {
-                    File.Delete(file);
+                    Directory.Delete(Path.GetDirectoryName(file), true);
                 }
                 else
                 {
