@@ -20,6 +20,7 @@ namespace ELTENOR.Service.Generic
             {
                 // Keep alive
                 System.Threading.Thread.Sleep(5000);
+                if (NimbusStartup.StopRequested) break;
             }
         }
 

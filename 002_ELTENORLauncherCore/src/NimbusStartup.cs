@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -26,6 +28,12 @@ namespace ELTENOR.Launcher.Core
         public static AppLauncher AppLauncher { get; set; }
         public static AppUpgrade AppUpgrade { get; set; }
 
+        /// <summary>
+        /// Ctrl+C and SIGTERM, which also end the host's services, stop the application as the
+        /// service's stop does; the console launchers then end.
+        /// </summary>
+        private readonly PosixSignalRegistration[] stopSignals;
+
         public NimbusStartup() 
         { 
             Console.WriteLine("Nimbus is being initialized, please wait..");
@@ -46,6 +54,7 @@ namespace ELTENOR.Launcher.Core
             // RunConsoleAsync is not awaited, so the host keeps running in the background while
             // the constructor returns and Start can be called.
             ConfigureBackgroundServices();
+            stopSignals = new[] { PosixSignal.SIGINT, PosixSignal.SIGTERM }.Select(signal => PosixSignalRegistration.Create(signal, context => Stop())).ToArray();
             // Set only after the services are started; Start later replaces it from configuration
             // or a forced upgrade.
             EnableAutoUpgrade = false;

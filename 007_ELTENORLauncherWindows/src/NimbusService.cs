@@ -81,6 +81,7 @@ namespace ELTENOR.Launcher.Windows
             while (!stopRequested)
             {
                 Thread.Sleep(3000);
+                if (NimbusStartup.StopRequested) break;
             }
         }
     }
