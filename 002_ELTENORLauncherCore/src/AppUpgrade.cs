@@ -48,7 +48,8 @@ namespace ELTENOR.Launcher.Core
                 Log.Information("Downloading upgrade {0}", manifest.version);
                 DestroyCache();
                 using var client = new HttpClient();
-                foreach (var file in manifest.files)
+                // Entries that the upgrade deletes have nothing to download
+                foreach (var file in manifest.files.Where(m => !Removes(m)))
                 {
                     var data = client.GetByteArrayAsync(manifest.baseUrl.TrimEnd('/') + "/" + file.filePath).Result;
                     var md5 = Convert.ToHexString(MD5.HashData(data));
@@ -105,7 +106,7 @@ namespace ELTENOR.Launcher.Core
                 foreach (var file in manifest.files)
                 {
                     var target = Path.Combine(ApplicationDir, file.filePath);
-                    if (new[] { "delete", "remove" }.Contains(file.action?.ToLower()))
+                    if (Removes(file))
                     {
                         File.Delete(target);
                     }
@@ -133,6 +134,11 @@ namespace ELTENOR.Launcher.Core
                 IsUpgradeOrDownloadInProgress = false;
             }
         }
+
+        /// <summary>
+        /// A manifest entry that deletes its file from application/ rather than copying it.
+        /// </summary>
+        private static bool Removes(UpgradeFile file) => new[] { "delete", "remove" }.Contains(file.action?.ToLower());
 
         public void DestroyCache()
         {

@@ -29,7 +29,7 @@ namespace ELTENOR.Tests
             _port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             _server = Process.Start(new ProcessStartInfo("python3", $"-m http.server {_port} --bind 127.0.0.1 --directory {_served}") { RedirectStandardError = true, RedirectStandardOutput = true });
-            Manifest(m => m);
+            Manifest("1.0.1");
 
             // An install of the launcher with the application at version 1.0.0
             NimbusStartup.InstallDir = Path.Combine(_served, "install");
@@ -46,10 +46,14 @@ namespace ELTENOR.Tests
             catch { return false; }
         }
 
-        private void Manifest(Func<string, string> change)
+        /// <summary>
+        /// The manifest as scripts/upgrade-standin.sh writes it, for the notes file and the further entries given.
+        /// </summary>
+        private void Manifest(string version, string moreEntries = "")
         {
-            var manifest = Path.Combine(_served, "manifest.json");
-            File.WriteAllText(manifest, change(File.ReadAllText(manifest).Replace("127.0.0.1:8089", "127.0.0.1:" + _port)));
+            var md5 = Convert.ToHexString(System.Security.Cryptography.MD5.HashData(File.ReadAllBytes(Path.Combine(_served, "files", "UpgradeNotes.txt"))));
+            File.WriteAllText(Path.Combine(_served, "manifest.json"), $"{{ \"baseUrl\": \"http://127.0.0.1:{_port}/files/\", \"version\": \"{version}\", " +
+                $"\"files\": [ {{ \"filePath\": \"UpgradeNotes.txt\", \"md5\": \"{md5}\", \"action\": \"add\" }}{moreEntries} ] }}");
         }
 
         private static string Applied => Path.Combine(NimbusStartup.InstallDir, "application", "UpgradeNotes.txt");
@@ -68,13 +72,26 @@ namespace ELTENOR.Tests
         [Fact]
         public void OlderVersionIsRefusedUnlessDowngradesAreAllowed()
         {
-            Manifest(m => m.Replace("\"1.0.1\"", "\"0.9.0\""));
+            Manifest("0.9.0");
             var upgrade = new AppUpgrade();
             Assert.False(upgrade.IsUpgradeAvaliable("1.0.0.0"));
             Assert.True(upgrade.DownloadUpgrade());
             Assert.False(upgrade.ApplyUpgrade(false, false));
             Assert.False(File.Exists(Applied));
             Assert.True(upgrade.ApplyUpgrade(true, true));
+            Assert.True(File.Exists(Applied));
+        }
+
+        [Fact]
+        public void FileTheUpgradeDeletesIsNotDownloadedAndIsRemoved()
+        {
+            var obsolete = Path.Combine(NimbusStartup.InstallDir, "application", "Obsolete.dll");
+            File.WriteAllText(obsolete, "1.0.0");
+            Manifest("1.0.1", ", { \"filePath\": \"Obsolete.dll\", \"action\": \"delete\" }");
+            var upgrade = new AppUpgrade();
+            Assert.True(upgrade.DownloadUpgrade());
+            Assert.True(upgrade.ApplyUpgrade(false, true));
+            Assert.False(File.Exists(obsolete));
             Assert.True(File.Exists(Applied));
         }
 
