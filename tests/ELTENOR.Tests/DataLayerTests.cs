@@ -51,7 +51,7 @@ namespace ELTENOR.Tests
         }
 
         [Fact]
-        public void LiteAccountIsFoundByItsEncryptedEmailAddress()
+        public void LiteAccountAndAliasAreFoundByTheirEncryptedValues()
         {
             TestEnvironment.SeededDatabase();
             using var unitOfWork = TestEnvironment.UnitOfWork();
@@ -61,6 +61,14 @@ namespace ELTENOR.Tests
 
             Assert.Equal(second.Id, unitOfWork.LiteAccountRepository.Get("SECOND@example.test").Id);
             Assert.Null(unitOfWork.LiteAccountRepository.Get("third@example.test"));
+
+            var endpoint = new Endpoint { Name = "Partner", Value = "partner-endpoint" };
+            unitOfWork.EndpointRepository.Add(endpoint);
+            unitOfWork.Complete();
+            unitOfWork.AliasRepository.Add(new Alias { EndpointId = endpoint.Id, Value = "ACCOUNTS-01", Description = "Accounts department" });
+            unitOfWork.AliasRepository.Add(new Alias { EndpointId = endpoint.Id, Value = "local" });
+            unitOfWork.Complete();
+            Assert.Equal("ACCOUNTS-01", unitOfWork.AliasRepository.Search("department").Single().Value);
         }
     }
 }

@@ -32,8 +32,8 @@ namespace ELTENOR.DAL.Client.Interface.Concrete
 		public IEnumerable<Alias> Search(string search)
 		{
 			// Null checks keep Contains from failing on aliases without a value or description;
-			// matching ignores case.
-			return dbContext.Aliases.Where(
+			// matching ignores case, in memory, as the values are stored encrypted.
+			return dbContext.Aliases.AsEnumerable().Where(
 				m => (m.Value != null && m.Value.Contains(search, System.StringComparison.OrdinalIgnoreCase)) || (m.Description != null && m.Description.Contains(search, System.StringComparison.OrdinalIgnoreCase))
 				)
 				.ToList();

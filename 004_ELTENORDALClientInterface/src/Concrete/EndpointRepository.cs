@@ -26,9 +26,8 @@ namespace ELTENOR.DAL.Client.Interface.Concrete
 
 		public string GetEndpointIdentifierFromEndpointName(string endpointName)
 		{
-			// Throws a null reference when no endpoint has this name, unlike the reverse lookup
-			// below, which returns null.
-			return dbContext.Endpoints.FirstOrDefault(m => m.Name == endpointName).Value;
+			// Returns null when no endpoint has this name, as the reverse lookup below does.
+			return dbContext.Endpoints.FirstOrDefault(m => m.Name == endpointName)?.Value;
 		}
 
 		public string GetEndpointNameFromEndpointIdentifier(string endpointIdentifier)

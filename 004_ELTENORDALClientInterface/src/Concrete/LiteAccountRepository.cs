@@ -94,6 +94,8 @@ namespace ELTENOR.DAL.Client.Interface.Concrete
             {
                 PublishToCentral(account);
                 Log.Information("Update lite account after pin update > {0} <", account.Id);
+
+                account.Published = true;
             }
             catch (Exception ex)
             {

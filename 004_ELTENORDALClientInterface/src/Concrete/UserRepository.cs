@@ -46,8 +46,8 @@ namespace ELTENOR.DAL.Client.Interface.Concrete
 
         public void Delete(int id)
         {
-            // If no user has this id, null reaches Remove.
-            dbContext.Users.Remove(dbContext.Users.SingleOrDefault(m => m.Id == id));
+            // If no user has this id, nothing is removed.
+            dbContext.Users.RemoveRange(dbContext.Users.Where(m => m.Id == id));
         }
     }
 }
