@@ -365,7 +365,6 @@ namespace ELTENOR
             // Atlas Services
             services.AddSingleton<IHostedService, ProfilePublishService>();
             services.AddSingleton<IHostedService, AtlasDelayedCallService>();
-            services.AddSingleton<IHostedService, ProfilePublishService>();
 
             // Configuration Profile Services
             services.AddSingleton<IHostedService, LiteAccountPublishService>();

@@ -131,6 +131,9 @@ namespace ELTENOR.Tests
             Assert.True(Directory.Exists(Path.Combine(_folders, "pickup", email)) && Directory.Exists(Path.Combine(_folders, "drop", email)));
             Assert.Equal("Account already exists", Text(Send(HttpMethod.Post, "liteaccount", new { EmailAddress = email.ToUpper() })));
             Assert.Equal("Missing or invalid email address", Text(Send(HttpMethod.Post, "liteaccount", new { EmailAddress = "no-at-sign" })));
+            // The address names the account's folders: one that leaves them is refused
+            Assert.Equal("Missing or invalid email address", Text(Send(HttpMethod.Post, "liteaccount", new { EmailAddress = "../outside@example.test" })));
+            Assert.False(Directory.Exists(Path.Combine(_folders, "outside@example.test")));
 
             var published = (JObject)StandIn.State()["liteAccounts"][TestEnvironment.LocalEndpoint];
             Assert.Equal("Welcome", (string)published[MD5(email)]["message"]);

@@ -103,8 +103,8 @@ namespace ELTENOR.Controllers
             Serilog.Log.Debug("API: {0}/{1}", GetType().Name, MethodBase.GetCurrentMethod().Name);
 			if (!globalSearch) {
 		        return Json(_unitOfWork.ProfileRepository.GetProfiles()
-			        .Where(m => (m.TradingName != null && m.TradingName.Contains(searchTerm, StringComparison.OrdinalIgnoreCase))
-			                    || (m.LegalName != null && m.LegalName.Contains(searchTerm, StringComparison.OrdinalIgnoreCase))
+			        .Where(m => (m.TradingName != null && m.TradingName.Contains(searchTerm ?? "", StringComparison.OrdinalIgnoreCase))
+			                    || (m.LegalName != null && m.LegalName.Contains(searchTerm ?? "", StringComparison.OrdinalIgnoreCase))
 			                    || m.ProfileIdentifier.Equals(searchTerm, StringComparison.OrdinalIgnoreCase))
 			        .Select(m => new
 			        {
@@ -470,7 +470,8 @@ namespace ELTENOR.Controllers
             Serilog.Log.Debug("API: {0}/{1}", GetType().Name, MethodBase.GetCurrentMethod().Name);
             Serilog.Log.Information("Add lite account request over API received");
 
-            if (string.IsNullOrEmpty(model.EmailAddress) || !model.EmailAddress.Contains('@'))
+            // The address names the account's folders, so it must be a plain name within them
+            if (string.IsNullOrEmpty(model.EmailAddress) || !model.EmailAddress.Contains('@') || Path.GetFileName(model.EmailAddress) != model.EmailAddress)
             {
                 return BadRequest("Missing or invalid email address");
             }
@@ -581,7 +582,8 @@ namespace ELTENOR.Controllers
             {
                 var account = _unitOfWork.LiteAccountRepository.Get(model.EmailAddress);
                 account.Message = model.Message;
-                account.TransferLimit = model.TransferLimit;
+                // Without a transfer limit the account keeps its own
+                if (model.TransferLimit > 0) account.TransferLimit = model.TransferLimit;
                 _unitOfWork.Complete();
 
                 _unitOfWork.LiteAccountRepository.PublishToCentral(account);

@@ -73,7 +73,7 @@ namespace ELTENOR.Controllers
 			{
 				draw = model.draw,
 				recordsTotal = all,
-				filteredRecords = filtered,
+				recordsFiltered = filtered,
 				data = final
 			});     
 		}

@@ -23,7 +23,7 @@ namespace ELTENOR.Extensions
                 // We do have "(x)" => strip it and start the series of candidates with this number
                 var xs = match.Groups[1].Captures[0].Value;
                 i = int.Parse(xs);
-                fileName = fileName.Replace("(" + xs + ")", "");
+                fileName = fileName.Remove(match.Index).TrimEnd();
             }
 
             // loop endlessly over index, exit when no such path could be found

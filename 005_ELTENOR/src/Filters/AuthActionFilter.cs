@@ -39,7 +39,9 @@ namespace ELTENOR.Filters
 
             var allowedIpsString = _unitOfWork.SettingRepository.GetSetting("AllowedIPAddresses").Value;
             var allowedIps = !string.IsNullOrEmpty(allowedIpsString) ? allowedIpsString.Split(",").ToList() : new List<string>();
-            var remoteIpAddress = filterContext.HttpContext.Connection.RemoteIpAddress.ToString();
+            var remoteAddress = filterContext.HttpContext.Connection.RemoteIpAddress;
+            // An IPv4 client of a dual-stack listener is matched in its IPv4 form
+            var remoteIpAddress = (remoteAddress.IsIPv4MappedToIPv6 ? remoteAddress.MapToIPv4() : remoteAddress).ToString();
             if (allowedIps.Any() && !allowedIps.Contains(remoteIpAddress))
             {
                 string ip = filterContext.HttpContext.Connection.RemoteIpAddress.ToString();
@@ -56,7 +58,8 @@ namespace ELTENOR.Filters
             {
                 tokenString = token.GetString();
                 var session = _unitOfWork.SessionRepository.Read(tokenString);
-                if (session.SessionExpires > DateTime.UtcNow && !session.LoggedOut && session.IPAddress == filterContext.HttpContext.Connection.RemoteIpAddress.ToString())
+                // A token whose session record is gone is signed in again below
+                if (session != null && session.SessionExpires > DateTime.UtcNow && !session.LoggedOut && session.IPAddress == filterContext.HttpContext.Connection.RemoteIpAddress.ToString())
                 {
                     var prop = "SessionExpiryMins";
                     filterContext.RouteData.Values.TryGetValue("controller", out var controller);

@@ -27,7 +27,9 @@ namespace ELTENOR.Filters
         {
             // IP Check
             string[] allowedIps = new[] { "127.0.0.1", "::1" };
-            var remoteIpAddress = filterContext.HttpContext.Connection.RemoteIpAddress.ToString();
+            var remoteAddress = filterContext.HttpContext.Connection.RemoteIpAddress;
+            // An IPv4 client of a dual-stack listener is matched in its IPv4 form
+            var remoteIpAddress = (remoteAddress.IsIPv4MappedToIPv6 ? remoteAddress.MapToIPv4() : remoteAddress).ToString();
             if (allowedIps.Any() && !allowedIps.Contains(remoteIpAddress))
             {
                 var ip = filterContext.HttpContext.Connection.RemoteIpAddress.ToString();
