@@ -52,7 +52,7 @@ namespace ELTENOR.Launcher.Core
             // services start and can pick it up.
             AppUpgrade.DestroyCache();
             // RunConsoleAsync is not awaited, so the host keeps running in the background while
-            // the constructor returns and Start can be called.
+            // the constructor returns and Start can be called; when it ends, the launcher stops.
             ConfigureBackgroundServices();
             stopSignals = new[] { PosixSignal.SIGINT, PosixSignal.SIGTERM }.Select(signal => PosixSignalRegistration.Create(signal, context => Stop())).ToArray();
             // Set only after the services are started; Start later replaces it from configuration
@@ -77,6 +77,8 @@ namespace ELTENOR.Launcher.Core
                 {
                     config.AddEnvironmentVariables();
                 })
+                // The host's own messages, a failed service's among them, go to this log
+                .ConfigureLogging(logging => logging.AddSerilog())
                 .ConfigureServices((hostContext, services) =>    
                 {
                     services.AddOptions();
@@ -84,7 +86,16 @@ namespace ELTENOR.Launcher.Core
                     services.AddSingleton<IHostedService, UpgradeApplyService>();
                     services.AddSingleton<IHostedService, NimbusLauncherService>();
                 })
-                .RunConsoleAsync();
+                .RunConsoleAsync()
+                .ContinueWith(host =>
+                {
+                    // Ended by a signal or a failed service: the launcher and its application stop
+                    if (host.IsFaulted)
+                    {
+                        Log.Fatal(host.Exception, "Background services failed");
+                    }
+                    Stop();
+                });
             Log.Information("Background Services Initialised");
         }
 
@@ -138,8 +149,7 @@ namespace ELTENOR.Launcher.Core
         {
             Log.Information("Detected Operating System: {0}", AppEnvironment.OperatingSystem);
             string pathToNimbusApplication = Path.Combine(InstallDir, "application", "ELTENOR.dll");
-            // A forced upgrade proceeds even without the application file, though the version read
-            // further down still expects that file to exist.
+            // A forced upgrade proceeds even without the application file, and installs it.
             if (File.Exists(pathToNimbusApplication) || forceUpgrade)
             {
                 // A forced upgrade overrides both settings, so the check runs and auto upgrade
@@ -165,8 +175,9 @@ namespace ELTENOR.Launcher.Core
                 if (EnableAutoUpgrade && upgradeOnStartup)
                 {
                     Log.Information("Running startup upgrade check");
-                    AssemblyName currentAppVersion = AssemblyName.GetAssemblyName(pathToNimbusApplication);
-                    if (AppUpgrade.IsUpgradeAvaliable(currentAppVersion.Version.ToString()) || forceUpgrade)
+                    // No version is read when a forced upgrade installs the application anew
+                    AssemblyName currentAppVersion = File.Exists(pathToNimbusApplication) ? AssemblyName.GetAssemblyName(pathToNimbusApplication) : null;
+                    if (forceUpgrade || AppUpgrade.IsUpgradeAvaliable(currentAppVersion.Version.ToString()))
                     {
                         if(AppUpgrade.DownloadUpgrade())
                         {

@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.Threading;
 using ELTENOR.Launcher.Core;
 using Microsoft.Extensions.Configuration;
 using Xunit;
@@ -104,6 +106,41 @@ namespace ELTENOR.Tests
             Assert.False(upgrade.ApplyUpgrade(true, true));
             Assert.False(File.Exists(Applied));
         }
+
+        [Fact]
+        public void ForcedUpgradeInstallsAnApplicationThatIsNotThere()
+        {
+            Directory.Delete(Path.Combine(NimbusStartup.InstallDir, "application"), true);
+            NimbusStartup.AppEnvironment = new AppEnvironment();
+            NimbusStartup.AppUpgrade = new AppUpgrade();
+            Launcher().Start(forceUpgrade: true);
+            Assert.True(File.Exists(Applied));
+            Assert.True(NimbusStartup.ServicesReady);
+        }
+
+        [Fact]
+        public void LauncherWaitsUntilReadyAndStopsWhenItsServicesEnd()
+        {
+            // No application to start: the launcher service fails once it tries
+            Directory.Delete(Path.Combine(NimbusStartup.InstallDir, "application"), true);
+            NimbusStartup.config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string> { { "Frequencies:LaunchNimbus", "10" }, { "Frequencies:ServiceReady", "1" } }).Build();
+            NimbusStartup.AppUpgrade = new AppUpgrade();
+            NimbusStartup.ServicesReady = false;
+            NimbusStartup.StopRequested = false;
+            Launcher().ConfigureBackgroundServices();
+
+            // Past the first launch, nothing is started while the services are not ready
+            Thread.Sleep(12500);
+            Assert.False(NimbusStartup.StopRequested);
+            NimbusStartup.ServicesReady = true;
+            for (var i = 0; i < 100 && !NimbusStartup.StopRequested; i++) Thread.Sleep(100);
+            Assert.True(NimbusStartup.StopRequested);
+        }
+
+        /// <summary>
+        /// The launcher over the statics set above, without the console set-up of its constructor.
+        /// </summary>
+        private static NimbusStartup Launcher() => (NimbusStartup)RuntimeHelpers.GetUninitializedObject(typeof(NimbusStartup));
 
         private static void CopyFolder(string from, string to)
         {

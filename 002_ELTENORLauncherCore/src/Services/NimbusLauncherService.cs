@@ -26,16 +26,16 @@ namespace ELTENOR.Launcher.Core.Services
             }
 
             // If Upgrading app at start, pause for a nimbus counter to see a restart
-            await Task.Delay(TimeSpan.FromSeconds(frequencySeconds));
+            await Task.Delay(TimeSpan.FromSeconds(frequencySeconds), stoppingToken);
 
             while (!stoppingToken.IsCancellationRequested)
             {
-                // This waits only one period and then continues, so the launch below can run even
-                // if services are still not ready.
+                // Nothing is launched until Start has made the services ready.
                 if(NimbusStartup.ServicesReady == false)
                 {
                     Log.Information("Services are not ready, waiting for {0} seconds", waitPeriodSeconds);
-                    await Task.Delay(TimeSpan.FromSeconds(waitPeriodSeconds));
+                    await Task.Delay(TimeSpan.FromSeconds(waitPeriodSeconds), stoppingToken);
+                    continue;
                 }
                 
                 // During an upgrade the process is expected to be down, so no restart is attempted
@@ -45,7 +45,7 @@ namespace ELTENOR.Launcher.Core.Services
                     // If an upgrade OR download is in progress then no need to perform this action as we killed the nimbus process
                     // to perform the upgrade - thus we will certainly remit detected no nimbus instance running if we reach this point in logic
                     Log.Debug("Upgrade or download in progress. Likely this stopped the Nimbus process - will not attempt to restart.");
-                    await Task.Delay(TimeSpan.FromSeconds(frequencySeconds));
+                    await Task.Delay(TimeSpan.FromSeconds(frequencySeconds), stoppingToken);
                 }
                 else
                 {
@@ -57,9 +57,8 @@ namespace ELTENOR.Launcher.Core.Services
                     {
                         NimbusStartup.AppLauncher.AutostartNimbus();
                     }
-                    // The cancellation token is not passed to the delays, so shutdown can lag by
-                    // up to one interval.
-                    await Task.Delay(TimeSpan.FromSeconds(frequencySeconds));
+                    // The delays end at shutdown.
+                    await Task.Delay(TimeSpan.FromSeconds(frequencySeconds), stoppingToken);
                 }
             }
         }

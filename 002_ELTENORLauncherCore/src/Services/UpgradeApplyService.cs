@@ -24,7 +24,7 @@ namespace ELTENOR.Launcher.Core.Services
             }
 
             // The first apply attempt happens one full interval after startup, not immediately.
-            await Task.Delay(TimeSpan.FromSeconds(frequencySeconds));
+            await Task.Delay(TimeSpan.FromSeconds(frequencySeconds), stoppingToken);
 
             Log.Debug("Upgrade Apply Service Initialised");
 
@@ -33,16 +33,16 @@ namespace ELTENOR.Launcher.Core.Services
                 if (!EnableAutoUpgrade)
                 {
                     Log.Debug("Autoupgrade Disabled, Will not check for updates to download");
-                    await Task.Delay(TimeSpan.FromHours(1)); //so we make our logs less noisy when autoupgrade is turned on and off
+                    await Task.Delay(TimeSpan.FromHours(1), stoppingToken); //so we make our logs less noisy when autoupgrade is turned on and off
                     continue;
                 }
 
-                // Waits only once and does not recheck readiness, so the upgrade is still applied
-                // if services remain not ready after the wait.
+                // Nothing is applied until Start has made the services ready.
                 if (!ServicesReady)
                 {
                     Log.Information("Services are not ready, waiting for {0} seconds", waitPeriodSeconds);
-                    await Task.Delay(TimeSpan.FromSeconds(waitPeriodSeconds));
+                    await Task.Delay(TimeSpan.FromSeconds(waitPeriodSeconds), stoppingToken);
+                    continue;
                 }
                 
                 Log.Debug("Checking for updates to apply");
@@ -50,7 +50,7 @@ namespace ELTENOR.Launcher.Core.Services
                 // to apply.
                 NimbusStartup.AppUpgrade.ApplyUpgrade(false, false);
                 
-                await Task.Delay(TimeSpan.FromSeconds(frequencySeconds));
+                await Task.Delay(TimeSpan.FromSeconds(frequencySeconds), stoppingToken);
             }
         }
     }

@@ -24,7 +24,7 @@ namespace ELTENOR.Launcher.Core.Services
 
             while (!stoppingToken.IsCancellationRequested)
             {
-                await Task.Delay(TimeSpan.FromSeconds(frequencySeconds));
+                await Task.Delay(TimeSpan.FromSeconds(frequencySeconds), stoppingToken);
 
                 if (!NimbusStartup.EnableAutoUpgrade || NimbusStartup.AppUpgrade.IsUpgradeOrDownloadInProgress)
                 {
