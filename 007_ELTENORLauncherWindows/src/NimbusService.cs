@@ -10,7 +10,7 @@ namespace ELTENOR.Launcher.Windows
 
         /// <summary>
         /// Assigned on the worker thread inside Run, so OnStopPublic can see null if the stop
-        /// arrives before the worker has created it, and it then throws.
+        /// arrives before the worker has created it; the worker then does not start it.
         /// </summary>
         private NimbusStartup NimbusStartup;
 
@@ -45,14 +45,9 @@ namespace ELTENOR.Launcher.Windows
         }
         public void OnStopPublic()
         {
-            if (NimbusStartup == null)
-            {
-                throw new System.InvalidOperationException("Nimbus startup not yet called");
-            }
-
-            NimbusStartup.Stop();
-
             stopRequested = true;
+
+            NimbusStartup?.Stop();
 
             if (workerThread != null && workerThread.IsAlive)
             {
@@ -74,8 +69,8 @@ namespace ELTENOR.Launcher.Windows
         {
             NimbusStartup = new NimbusStartup();
 
-            // Start the NimbusStartup
-            NimbusStartup.Start(forceUpgrade);
+            // Start the NimbusStartup, unless a stop came first
+            if (!stopRequested) NimbusStartup.Start(forceUpgrade);
 
             // Keep alive
             while (!stopRequested)
