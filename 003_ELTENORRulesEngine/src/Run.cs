@@ -156,6 +156,7 @@ namespace ELTENOR.RulesEngine
             Stopwatch sw = new Stopwatch();
             sw.Start();
 
+            PluginLoader loader = null;
             try
             {
 
@@ -325,9 +326,9 @@ namespace ELTENOR.RulesEngine
 
 
                 Log.Information("Setting up loader");
-                // The rule assembly gets its own load context. It is disposed only at the end of
-                // the try block, so an exception skips the Dispose.
-                var loader = PluginLoader.CreateFromAssemblyFile(Path.Combine(codeBasePath, outputDLL));
+                // The rule assembly gets its own load context. It is disposed at the end of the try
+                // block, or in the catch when the rule fails.
+                loader = PluginLoader.CreateFromAssemblyFile(Path.Combine(codeBasePath, outputDLL));
 
                 Log.Information("Loading SDK files into loader");
                 foreach (var line in loadedAssemblies)
@@ -476,6 +477,7 @@ namespace ELTENOR.RulesEngine
                 }
                 Log.Error(fullError);
                 Log.Warning("Rule execution error: " + fullError);
+                loader?.Dispose();
             }
 
             ruleExecution.FinishedAt = DateTime.UtcNow;
