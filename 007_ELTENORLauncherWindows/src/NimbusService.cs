@@ -70,7 +70,10 @@ namespace ELTENOR.Launcher.Windows
             NimbusStartup = new NimbusStartup();
 
             // Start the NimbusStartup, unless a stop came first
-            if (!stopRequested) NimbusStartup.Start(forceUpgrade);
+            if (!stopRequested)
+            {
+                NimbusStartup.Start(forceUpgrade);
+            }
 
             // Keep alive
             while (!stopRequested)

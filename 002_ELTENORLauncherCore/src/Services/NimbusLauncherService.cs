@@ -57,7 +57,6 @@ namespace ELTENOR.Launcher.Core.Services
                     {
                         NimbusStartup.AppLauncher.AutostartNimbus();
                     }
-                    // The delays end at shutdown.
                     await Task.Delay(TimeSpan.FromSeconds(frequencySeconds), stoppingToken);
                 }
             }

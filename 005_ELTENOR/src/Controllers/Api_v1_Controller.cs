@@ -583,7 +583,10 @@ namespace ELTENOR.Controllers
                 var account = _unitOfWork.LiteAccountRepository.Get(model.EmailAddress);
                 account.Message = model.Message;
                 // Without a transfer limit the account keeps its own
-                if (model.TransferLimit > 0) account.TransferLimit = model.TransferLimit;
+                if (model.TransferLimit > 0)
+                {
+                    account.TransferLimit = model.TransferLimit;
+                }
                 _unitOfWork.Complete();
 
                 _unitOfWork.LiteAccountRepository.PublishToCentral(account);
