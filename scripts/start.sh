@@ -14,7 +14,7 @@ if [ "${1:-}" = stop ]; then
 fi
 scripts/postgres.sh start
 scripts/standin.sh start
-dotnet publish 005_ELTENOR/ELTENOR.csproj -c Release -o "$APP" -v quiet -nologo
+dotnet publish ELTENOR/ELTENOR.csproj -c Release -o "$APP" -v quiet -nologo
 mkdir -p run/data
 if [ ! -f run/installed ]; then
   cat > "$APP/PostInstall.ini" <<INI

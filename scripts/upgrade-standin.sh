@@ -11,7 +11,7 @@ stop() { [ -f "$DIR/pid" ] && kill "$(cat "$DIR/pid")" 2>/dev/null || true; rm -
 case "${1:-start}" in
   start)
     stop; rm -rf "$DIR" run/upgrade-build; mkdir -p "$DIR/files"
-    dotnet publish 005_ELTENOR/ELTENOR.csproj -c Release -p:Version=1.0.1 -o run/upgrade-build -v quiet -nologo
+    dotnet publish ELTENOR/ELTENOR.csproj -c Release -p:Version=1.0.1 -o run/upgrade-build -v quiet -nologo
     cp stubs/Upgrade/files/UpgradeNotes.txt run/upgrade-build/
     entries=""
     for file in $(cd run/upgrade-build && find . -type f | sed 's|^\./||' | sort); do
