@@ -37,9 +37,7 @@ namespace ELTENOR.Launcher.Windows
             // Cleared before the thread starts so a restart is not ended at once.
             stopRequested = false;
 
-            ThreadStart starter = RunNoArgs;
-
-            workerThread = new Thread(starter);
+            workerThread = new Thread(RunNoArgs);
 
             workerThread.Start();
         }

@@ -30,8 +30,7 @@ namespace ELTENOR.Launcher.Windows
         /// </summary>
         public void OnStartPublic(string[] args)
         {
-            ThreadStart ts = new ThreadStart(this.RunNoArgs);
-            workerThread = new Thread(ts);
+            workerThread = new Thread(this.RunNoArgs);
             workerThread.Start();
         }
 

@@ -51,8 +51,7 @@ namespace ELTENOR.RulesEngine
                 cfg.CreateMap<AutoMapper.Profile, BriefProfile>();
             });
             // The caller gets only the BriefProfile summary, not the full stored profile.
-            BriefProfile briefProfile = Mapper.Map<BriefProfile>(profile);
-            return briefProfile;
+            return Mapper.Map<BriefProfile>(profile);
         }
 
         public static string GetDropPathForProfile(string profileIdentifier)
