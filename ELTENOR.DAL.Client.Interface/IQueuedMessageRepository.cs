@@ -3,7 +3,7 @@ using ELTENOR.Database.Client.Entities;
 namespace ELTENOR.DAL.Client.Interface
 {
     /// <summary>
-    /// Queued messages can be found by file hash plus target endpoint, or by id.
+    /// Queued messages can be found by file hash plus target profile, or by id.
     /// </summary>
     public interface IQueuedMessageRepository
     {
@@ -11,7 +11,7 @@ namespace ELTENOR.DAL.Client.Interface
 
         void DeleteQueuedMessage(int queuedMessageId);
 
-        QueuedMessage GetQueuedMessage(string fileHash, int endpointId);
+        QueuedMessage GetQueuedMessage(string fileHash, int profileId);
 
         QueuedMessage GetQueuedMessage(int queuedMessageId);
     }

@@ -81,9 +81,9 @@ namespace ELTENOR.RulesEngine
             {
                 return null;
             }
-            var dropSetting = unitOfWork.SettingRepository.GetSetting("FilePickupDirectory");
+            var pickupSetting = unitOfWork.SettingRepository.GetSetting("FilePickupDirectory");
             // Same layout as the drop path, but rooted at the pickup directory setting.
-            return Path.Combine(dropSetting.Value, profile.ProfileName);
+            return Path.Combine(pickupSetting.Value, profile.ProfileName);
         }
     }
 }

@@ -193,35 +193,35 @@ namespace ELTENOR.RulesEngine
 
                 string myAssemblyLocation = AppDomain.CurrentDomain.BaseDirectory;
 
-                string coreAssemblyFileName = Path.GetDirectoryName(typeof(Object).Assembly.Location);
+                string coreAssemblyDirectory = Path.GetDirectoryName(typeof(Object).Assembly.Location);
 
                 Log.Debug("Gathering references");
                 List<MetadataReference> references = new List<MetadataReference>() {
                 MetadataReference.CreateFromFile(typeof(Object).GetTypeInfo().Assembly.Location),
                 MetadataReference.CreateFromFile(typeof(Enumerable).GetTypeInfo().Assembly.Location),
 
-                    MetadataReference.CreateFromFile(Path.Combine(coreAssemblyFileName, "netstandard.dll")),
-                    MetadataReference.CreateFromFile(Path.Combine(coreAssemblyFileName, "System.Private.CoreLib.dll")),
-                    MetadataReference.CreateFromFile(Path.Combine(coreAssemblyFileName, "mscorlib.dll")),
-                    MetadataReference.CreateFromFile(Path.Combine(coreAssemblyFileName, "System.Linq.dll")),
-                    MetadataReference.CreateFromFile(Path.Combine(coreAssemblyFileName, "System.Drawing.dll")),
-                    MetadataReference.CreateFromFile(Path.Combine(coreAssemblyFileName, "System.Data.dll")),
-                    MetadataReference.CreateFromFile(Path.Combine(coreAssemblyFileName, "System.Xml.dll")),
-                    MetadataReference.CreateFromFile(Path.Combine(coreAssemblyFileName, "System.dll")),
-                    MetadataReference.CreateFromFile(Path.Combine(coreAssemblyFileName, "System.IO.dll")),
-                    MetadataReference.CreateFromFile(Path.Combine(coreAssemblyFileName, "System.IO.FileSystem.dll")),
-                    MetadataReference.CreateFromFile(Path.Combine(coreAssemblyFileName, "System.Core.dll")),
-                    MetadataReference.CreateFromFile(Path.Combine(coreAssemblyFileName, "System.Collections.dll")),
-                    MetadataReference.CreateFromFile(Path.Combine(coreAssemblyFileName, "System.Runtime.dll")),
+                    MetadataReference.CreateFromFile(Path.Combine(coreAssemblyDirectory, "netstandard.dll")),
+                    MetadataReference.CreateFromFile(Path.Combine(coreAssemblyDirectory, "System.Private.CoreLib.dll")),
+                    MetadataReference.CreateFromFile(Path.Combine(coreAssemblyDirectory, "mscorlib.dll")),
+                    MetadataReference.CreateFromFile(Path.Combine(coreAssemblyDirectory, "System.Linq.dll")),
+                    MetadataReference.CreateFromFile(Path.Combine(coreAssemblyDirectory, "System.Drawing.dll")),
+                    MetadataReference.CreateFromFile(Path.Combine(coreAssemblyDirectory, "System.Data.dll")),
+                    MetadataReference.CreateFromFile(Path.Combine(coreAssemblyDirectory, "System.Xml.dll")),
+                    MetadataReference.CreateFromFile(Path.Combine(coreAssemblyDirectory, "System.dll")),
+                    MetadataReference.CreateFromFile(Path.Combine(coreAssemblyDirectory, "System.IO.dll")),
+                    MetadataReference.CreateFromFile(Path.Combine(coreAssemblyDirectory, "System.IO.FileSystem.dll")),
+                    MetadataReference.CreateFromFile(Path.Combine(coreAssemblyDirectory, "System.Core.dll")),
+                    MetadataReference.CreateFromFile(Path.Combine(coreAssemblyDirectory, "System.Collections.dll")),
+                    MetadataReference.CreateFromFile(Path.Combine(coreAssemblyDirectory, "System.Runtime.dll")),
 
                     MetadataReference.CreateFromFile(Path.Combine(myAssemblyLocation, "ELTENOR.RulesEngine.dll")),
             };
 
-                Assembly rulesEngineAssembly = System.Reflection.Assembly.GetEntryAssembly();
+                Assembly entryAssembly = Assembly.GetEntryAssembly();
 
                 // GetEntryAssembly can be null in some hosts. The null-conditional then skips
                 // adding the host's referenced assemblies.
-                rulesEngineAssembly?.GetReferencedAssemblies().ToList().ForEach(a => references.Add(MetadataReference.CreateFromFile(Assembly.Load(a).Location)));
+                entryAssembly?.GetReferencedAssemblies().ToList().ForEach(a => references.Add(MetadataReference.CreateFromFile(Assembly.Load(a).Location)));
 
 
                 string codeBasePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RuleCompilation");
@@ -331,18 +331,18 @@ namespace ELTENOR.RulesEngine
                 loader = PluginLoader.CreateFromAssemblyFile(Path.Combine(codeBasePath, outputDLL));
 
                 Log.Information("Loading SDK files into loader");
-                foreach (var line in loadedAssemblies)
+                foreach (var assemblyPath in loadedAssemblies)
                 {
                     try
                     {
-                        loader.LoadAssemblyFromPath(line);
+                        loader.LoadAssemblyFromPath(assemblyPath);
                     }
                     catch (Exception ex)
                     {
                         // An SDK that fails to load does not stop the rule. Its message is kept in
                         // fullError, so the rule still runs but the execution ends up marked
                         // unsuccessful.
-                        fullError = fullError + ex.Message + " (" + line + ")" + Environment.NewLine + ex.StackTrace + Environment.NewLine;
+                        fullError = fullError + ex.Message + " (" + assemblyPath + ")" + Environment.NewLine + ex.StackTrace + Environment.NewLine;
                     }
                 }
 
@@ -501,12 +501,12 @@ namespace ELTENOR.RulesEngine
         /// </summary>
         public static string TryGetPropertyValue(object objectToCheck, string propertyName, string defaultValue)
         {
-            var propInfo = objectToCheck.GetType();
-            if (propInfo.GetProperty(propertyName) == null)
+            var objectType = objectToCheck.GetType();
+            if (objectType.GetProperty(propertyName) == null)
             {
                 return defaultValue;
             }
-            var value = propInfo.GetProperty(propertyName).GetValue(objectToCheck, null);
+            var value = objectType.GetProperty(propertyName).GetValue(objectToCheck, null);
             return value == null ? defaultValue : value.ToString();
         }
 

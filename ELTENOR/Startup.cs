@@ -454,19 +454,19 @@ namespace ELTENOR
             // Any() and the foreach each run this query against the database. Every message with
             // no CompletedAt gets the same UTC time and the FAILED status, and all are saved
             // together.
-            var currentTransaction = dbContext.TransactedMessages.Where(@_ => @_.CompletedAt == null);
-            if (!currentTransaction.Any())
+            var pendingTransactions = dbContext.TransactedMessages.Where(m => m.CompletedAt == null);
+            if (!pendingTransactions.Any())
             {
                 return;
             }
 
             // A "FAILED" status row must exist exactly once, or Single throws. This lookup is only
             // reached when at least one message is pending.
-            int transactionFailed = dbContext.Statuses.Single(m => m.Value == "FAILED").Id;
-            foreach (var transaction in currentTransaction)
+            int failedStatusId = dbContext.Statuses.Single(m => m.Value == "FAILED").Id;
+            foreach (var transaction in pendingTransactions)
             {
                 transaction.CompletedAt = DateTime.UtcNow;
-                transaction.StatusId = transactionFailed;
+                transaction.StatusId = failedStatusId;
             }
 
             dbContext.SaveChanges();

@@ -37,13 +37,13 @@ namespace ELTENOR.DAL.Client.Interface.Concrete
 		{
 			// Throws a null reference if no TRANSFER type row exists, because SingleOrDefault
 			// returns null.
-			var aliasTypeId = GetAuditLogType(TYPES.TRANSFER.ToString()).Id;
+			var auditLogTypeId = GetAuditLogType(TYPES.TRANSFER.ToString()).Id;
 			var auditLog = new AuditLog
 			{
 				LogIdentifer = logIdentifer,
 				Timestamp = System.DateTime.UtcNow,
 				Message = "Starting TRANSFER from sender " + sender + " with file type " + fileType,
-				AuditLogTypeId = aliasTypeId,
+				AuditLogTypeId = auditLogTypeId,
 				RelatedTo = relatedTo,
 				RelatedToId = relatedToId
 			};
@@ -53,13 +53,13 @@ namespace ELTENOR.DAL.Client.Interface.Concrete
 
 		public void AddChunkAuditLog(string logIdentifer, string relatedTo = null, int? relatedToId = null)
 		{
-			var aliasTypeId = GetAuditLogType(TYPES.TRANSFER.ToString()).Id;
+			var auditLogTypeId = GetAuditLogType(TYPES.TRANSFER.ToString()).Id;
 			var auditLog = new AuditLog
 			{
 				LogIdentifer = logIdentifer,
 				Timestamp = System.DateTime.UtcNow,
 				Message = "Processed chunk for file " + logIdentifer,
-				AuditLogTypeId = aliasTypeId,
+				AuditLogTypeId = auditLogTypeId,
 				RelatedTo = relatedTo,
 				RelatedToId = relatedToId
 			};
@@ -69,13 +69,13 @@ namespace ELTENOR.DAL.Client.Interface.Concrete
 
 		public void AddEndTransferAuditLog(string logIdentifer, bool successful, string relatedTo = null, int? relatedToId = null)
 		{
-			var aliasTypeId = GetAuditLogType(TYPES.TRANSFER.ToString()).Id;
+			var auditLogTypeId = GetAuditLogType(TYPES.TRANSFER.ToString()).Id;
 			var auditLog = new AuditLog
 			{
 				LogIdentifer = logIdentifer,
 				Timestamp = System.DateTime.UtcNow,
 				Message = successful ? "Successfully transfered file " + logIdentifer : "Failed to transfer file " + logIdentifer,
-				AuditLogTypeId = aliasTypeId,
+				AuditLogTypeId = auditLogTypeId,
 				RelatedTo = relatedTo,
 				RelatedToId = relatedToId
 			};
@@ -104,13 +104,13 @@ namespace ELTENOR.DAL.Client.Interface.Concrete
 			// type lookup throws.
 			Log.Error(error + " - " + logIdentifer);
 
-			var aliasTypeId = GetAuditLogType(TYPES.ERROR.ToString()).Id;
+			var auditLogTypeId = GetAuditLogType(TYPES.ERROR.ToString()).Id;
 			var auditLog = new AuditLog
 			{
 				LogIdentifer = logIdentifer,
 				Timestamp = System.DateTime.UtcNow,
 				Message = "Erorr has occurred " + error,
-				AuditLogTypeId = aliasTypeId,
+				AuditLogTypeId = auditLogTypeId,
 				RelatedTo = relatedTo,
 				RelatedToId = relatedToId
 			};
@@ -123,13 +123,13 @@ namespace ELTENOR.DAL.Client.Interface.Concrete
 			// Serilog gets an empty string for a null message, while the audit row keeps the null.
 			Log.Information(message != null ? message : "");
 
-			var aliasTypeId = GetAuditLogType(TYPES.INFO.ToString()).Id;
+			var auditLogTypeId = GetAuditLogType(TYPES.INFO.ToString()).Id;
 			var auditLog = new AuditLog
 			{
 				LogIdentifer = null,
 				Timestamp = System.DateTime.UtcNow,
 				Message = message,
-				AuditLogTypeId = aliasTypeId,
+				AuditLogTypeId = auditLogTypeId,
 				RelatedTo = relatedTo,
 				RelatedToId = relatedToId
 			};
@@ -143,19 +143,19 @@ namespace ELTENOR.DAL.Client.Interface.Concrete
 			// row.
 			Log.Debug(message != null ? message : "");
 
-			var _settingRepository = new SettingRepository(DbContext);
+			var settingRepository = new SettingRepository(DbContext);
 			// Throws if the setting is missing or its value is not a boolean string such as "true"
 			// or "false".
-			var debugEnabled = System.Convert.ToBoolean(_settingRepository.GetSetting("EnableDebugLog").Value);
+			var debugEnabled = System.Convert.ToBoolean(settingRepository.GetSetting("EnableDebugLog").Value);
 			if (!debugEnabled) return;
 
-			var aliasTypeId = GetAuditLogType(TYPES.DEBUG.ToString()).Id;
+			var auditLogTypeId = GetAuditLogType(TYPES.DEBUG.ToString()).Id;
 			var auditLog = new AuditLog
 			{
 				LogIdentifer = null,
 				Timestamp = System.DateTime.UtcNow,
 				Message = message,
-				AuditLogTypeId = aliasTypeId,
+				AuditLogTypeId = auditLogTypeId,
 				RelatedTo = relatedTo,
 				RelatedToId = relatedToId
 			};

@@ -61,16 +61,16 @@ namespace ELTENOR.Filters
                 // A token whose session record is gone is signed in again below
                 if (session != null && session.SessionExpires > DateTime.UtcNow && !session.LoggedOut && session.IPAddress == filterContext.HttpContext.Connection.RemoteIpAddress.ToString())
                 {
-                    var prop = "SessionExpiryMins";
+                    var expirySetting = "SessionExpiryMins";
                     filterContext.RouteData.Values.TryGetValue("controller", out var controller);
                     filterContext.RouteData.Values.TryGetValue("action", out var action);
                     if ((string) controller == "Form" && (string) action == "FormEdit")
                     {
-                        prop = "FormEditorSessionExpiryMins";
+                        expirySetting = "FormEditorSessionExpiryMins";
                     }
                     
                     // current session is valid so update the session expiry
-                    var sessionExpiryMins = Convert.ToInt32(_unitOfWork.SettingRepository.GetSetting(prop).Value);
+                    var sessionExpiryMins = Convert.ToInt32(_unitOfWork.SettingRepository.GetSetting(expirySetting).Value);
                     session.SessionExpires = DateTime.UtcNow.AddMinutes(sessionExpiryMins);
                     _unitOfWork.Complete();
 

@@ -8,15 +8,14 @@ namespace ELTENOR.Client.Helpers
 {
     public class EncryptViaCryptoJS
     {
-        private static string DecryptStringFromBytes(byte[] cipherText, byte[] key, byte[] iv, string password)
+        private static string DecryptStringFromBytes(byte[] cipherText, byte[] salt, byte[] iv, string password)
         {
             string plaintext = null;
-            // The salt arrives through the parameter named key. Both sides must use the same salt
-            // and 1000 iterations to get the same key.
-            using (Rfc2898DeriveBytes _deriveBytes = new Rfc2898DeriveBytes(password, key ,1000))
+            // Both sides must use the same salt and 1000 iterations to get the same key.
+            using (Rfc2898DeriveBytes deriveBytes = new Rfc2898DeriveBytes(password, salt, 1000))
             {
                 // 128 / 8 = 16 bytes, which selects AES-128.
-                byte[] generatedKey = _deriveBytes.GetBytes(128 / 8);
+                byte[] generatedKey = deriveBytes.GetBytes(128 / 8);
 
                 // Create an Rijndael object
                 // with the specified key and IV.
@@ -73,15 +72,13 @@ namespace ELTENOR.Client.Helpers
             // Substring throw.
             var salt = encryptedString.Substring(0,16);
             var iv = encryptedString.Substring(16, 16);
-            var closedBytes = encryptedString.Substring(32, encryptedString.Length - 32);
+            var cipherTextBase64 = encryptedString.Substring(32, encryptedString.Length - 32);
 
-            var saltedBytes = System.Text.Encoding.UTF8.GetBytes(salt);
+            var saltBytes = System.Text.Encoding.UTF8.GetBytes(salt);
             var ivBytes = System.Text.Encoding.UTF8.GetBytes(iv);
-            var closedBytesBytes = Convert.FromBase64String(closedBytes);
+            var cipherTextBytes = Convert.FromBase64String(cipherTextBase64);
 
-            var plainString = DecryptStringFromBytes(closedBytesBytes, saltedBytes, ivBytes, password);
-
-            return plainString;
+            return DecryptStringFromBytes(cipherTextBytes, saltBytes, ivBytes, password);
         }
     }
 }
