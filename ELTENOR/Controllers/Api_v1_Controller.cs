@@ -621,7 +621,7 @@ namespace ELTENOR.Controllers
             {
                 var pin = _unitOfWork.LiteAccountRepository.ResetPin(emailAddress);
                 _unitOfWork.Complete();
-                                return Json(new
+                return Json(new
                 {
                     EmailAddress = emailAddress,
                     PIN = pin
