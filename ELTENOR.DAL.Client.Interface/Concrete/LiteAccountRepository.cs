@@ -232,7 +232,7 @@ namespace ELTENOR.DAL.Client.Interface.Concrete
                 request.AddHeader("CF-Access-Client-Secret", DbContext.Settings.Single(m => m.Key == "ServiceTokenSecret").Value);
             }
 
-            var transfered = AmountTransfered().SingleOrDefault(m => m.Key == liteAccount.Id);
+            var transferred = AmountTransfered().SingleOrDefault(m => m.Key == liteAccount.Id);
 
             request.AddQueryParameter("profileIdentifier", DbContext.Settings.Single(m => m.Key == "EndpointId").Value);
             request.AddJsonBody(JsonConvert.SerializeObject(
@@ -243,7 +243,7 @@ namespace ELTENOR.DAL.Client.Interface.Concrete
                     expiresat = liteAccount.ExpiresAt,
                     pin = liteAccount.Pin.ToLower().Trim().MD5Hash(),
                     published = liteAccount.Published,
-                    limit = liteAccount.TransferLimit == -1 ? -1 : (long)liteAccount.TransferLimit * 1024 * 1024 - transfered.Value,
+                    limit = liteAccount.TransferLimit == -1 ? -1 : (long)liteAccount.TransferLimit * 1024 * 1024 - transferred.Value,
                     pending = liteAccount.PendingDelete,
                     message = string.IsNullOrEmpty(liteAccount.Message) ? DbContext.Settings.Single(m => m.Key == "LiteAccountMessage").Value : liteAccount.Message
                 })
